@@ -18,7 +18,7 @@ namespace quaternion.MrZippy
         {
             projectile = GetComponent<BallisticProjectile>(); Initialized = true; firedAt = Time.time;
             Anchor = endpoint != null ? endpoint : Instantiate(AnchorPrefab);
-            Anchor.Follow(transform, new Vector3(0f, 0f, -Anchor.EyeZ), supporting: true);
+            Anchor.Follow(transform, new Vector3(0f, 0f, -Anchor.EyeZ), flight: true);
             SetFlip(0f);
         }
 

@@ -69,7 +69,7 @@ namespace quaternion.MrZippy
             // Spent rounds never get an anchor; callers receive null.
             if (Round.IsSpent) return null;
             if (Anchor == null) Anchor = Instantiate(AnchorPrefab);
-            Anchor.Follow(transform, EyeLocal, supporting: false);
+            Anchor.Follow(transform, EyeLocal, flight: false);
             return Anchor;
         }
         internal void Adopt(SupportShellAnchor endpoint)
@@ -78,7 +78,7 @@ namespace quaternion.MrZippy
             // current one.
             if (Anchor != null && Anchor != endpoint) Destroy(Anchor.gameObject);
             Anchor = endpoint;
-            if (Anchor != null) Anchor.Follow(transform, EyeLocal, supporting: false);
+            if (Anchor != null) Anchor.Follow(transform, EyeLocal, flight: false);
         }
 
         void Start() { if (!Round.IsSpent) EnsureAnchor(); }

@@ -2,11 +2,9 @@ using System.Collections;
 using FistVR;
 using HarmonyLib;
 using Sodalite.Api;
-using Sodalite.Utilities;
 using UnityEngine;
 using UnityEngine.UI;
 using System.Linq;
-using Valve.VR;
 
 namespace quaternion.MrZippy;
 

@@ -2,13 +2,6 @@ using System;
 
 namespace quaternion.MrZippy.Core
 {
-    public sealed class HandReelStep
-    {
-        public float Length;
-        public float Speed;
-        public float RemainingForce;
-    }
-
     public static class HandReel
     {
         /// <summary>

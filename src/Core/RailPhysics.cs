@@ -2,13 +2,6 @@ using System;
 
 namespace quaternion.MrZippy.Core
 {
-    public sealed class RailStep
-    {
-        public V3 PlayerVelocity;
-        public float Position;
-        public float Speed;
-    }
-
     public static class RailPhysics
     {
         /// <summary>
