@@ -57,9 +57,9 @@ namespace Example
         private void BuildLevel()
         {
             Floor = Box("Floor", new Vector3(0f, -0.5f, 0f), new Vector3(40f, 1f, 40f));
-            Wall = Box("Wall", new Vector3(0f, 3f, 3.25f), new Vector3(10f, 6f, 0.5f));
+            Wall = Box("Wall", new Vector3(0f, 3f, 1.25f), new Vector3(10f, 6f, 0.5f));
             GameObject grab = new GameObject("Wall grab point") { layer = LayerMask.NameToLayer("Interactable") };
-            grab.transform.position = new Vector3(0f, 3.2f, 2.9f);
+            grab.transform.position = new Vector3(0f, 2.1f, 0.92f);
             SphereCollider volume = grab.AddComponent<SphereCollider>();
             volume.isTrigger = true; volume.radius = 0.1f;
             GrabPoint = grab.AddComponent<FVRHandGrabPoint>();

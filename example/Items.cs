@@ -7,7 +7,7 @@ using UnityEngine.UI;
 
 namespace Example
 {
-    public static class Items
+    public static partial class Items
     {
         /// <summary>
         /// Builds every item as a prefab asset and enters it in IM.OD.
@@ -19,11 +19,18 @@ namespace Example
             {
                 Enter("BackpackA", Backpack());
                 Enter(ZippyHarness.ItemId, Harness());
+                RegisterHook();
+                RegisterShells();
+                RegisterGear();
             }
             finally { EngineLoop.AssetMode = false; }
         }
 
-        private static void Enter(string id, GameObject prefab)
+        static partial void RegisterHook();
+        static partial void RegisterShells();
+        static partial void RegisterGear();
+
+        internal static void Enter(string id, GameObject prefab)
         {
             FVRObject item = ScriptableObject.CreateInstance<FVRObject>();
             item.name = item.ItemID = id;
@@ -61,7 +68,7 @@ namespace Example
             return t;
         }
 
-        private static T Visual<T>(Transform parent, string name, Vector3 size) where T : Renderer
+        internal static T Visual<T>(Transform parent, string name, Vector3 size) where T : Renderer
         {
             Transform t = Part(parent, name, Vector3.zero);
             t.gameObject.AddComponent<MeshFilter>().sharedMesh = BoxMesh(size);
@@ -70,7 +77,7 @@ namespace Example
             return renderer;
         }
 
-        private static AudioClip Clip(string name) { return new AudioClip(name, 0.05f); }
+        internal static AudioClip Clip(string name) { return new AudioClip(name, 0.05f); }
 
         private static FVRQuickBeltSlot Slot(Transform parent, string name, Vector3 localPosition)
         {

@@ -265,12 +265,16 @@ public class RailPhysicsTests
     [Fact]
     public void RopeLengthHeldAndCarriageDrawnTowardPlayer()
     {
-        V3 player = V(5f, -2f);
+        V3 player = V(6.2f, -1.6f);
         var step = RailPhysics.Step(player, V(3f), V(1f), 10f, 5f, 0f, Gravity, 2f, 80f, 5f, 0f, .02f);
         Assert.True(step.Position > 5f);
         Assert.True(step.PlayerVelocity.X < 3f);
         Near(2f, (player + step.PlayerVelocity * .02f - V(step.Position)).Length, 1e-4f);
     }
+
+    [Fact]
+    public void Damping_DecaysOnlyVelocityAcrossTheRail() =>
+        Near(V(1f, (float)Math.Exp(-.2)), RailPhysics.Step(V(5f, -.5f), V(1f, 1f), V(1f), 10f, 5f, 0f, Gravity, 2f, 80f, 5f, 10f, .02f).PlayerVelocity, 1e-5f);
 
     [Fact]
     public void CarriageAtEnd_HoldsAgainstOutwardPull()
@@ -327,10 +331,10 @@ public class HandReelTests
     }
 
     [Theory]
-    [InlineData(-5f, 10f)]
-    [InlineData(9.81f, 10f - .0981f)]
+    [InlineData(-5f, 9.9f)]
+    [InlineData(9.81f, 9.8019f)]
     public void ShorteningAccelerationIncludesGravityButNeverNegative(float gravityToward, float expectedLength) =>
-        Near(expectedLength, HandReel.Step(10f, 0f, 0f, 1f, 0f, 5f, gravityToward, .1f).Length, 1e-5f);
+        Near(expectedLength, HandReel.Step(10f, 0f, -1f, 1f, 0f, 5f, gravityToward, .1f).Length, 1e-5f);
 
     [Fact]
     public void Overshoot_StopsAtTargetWithZeroSpeed()
@@ -441,10 +445,12 @@ public class RoutedConstraintTests
     [Fact]
     public void TwoRowsJointNeedsNegative_SecondRowAlone()
     {
-        var bodies = Bodies(0f, 0f, -3f);
-        var impulses = RoutedConstraint.Solve(bodies, new[] { R(1f, -1f, 0f), R(1f, 0f, -1f) }, .1f);
-        Assert.Equal(new[] { 0f, 1.5f }, impulses);
-        Velocities(bodies, -1.5f, 0f, -1.5f);
+        // First alone (impulse 1) would leave the second row violated; second alone (2.4) satisfies the first.
+        var bodies = Bodies(2f, 2f);
+        var impulses = RoutedConstraint.Solve(bodies, new[] { R(2f, 0f), R(1f, .5f) }, .1f);
+        Near(0f, impulses[0], 0f);
+        Near(2.4f, impulses[1], 1e-5f);
+        Velocities(bodies, -.4f, .8f);
     }
 
     [Fact]

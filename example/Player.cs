@@ -1,0 +1,78 @@
+// The host's part: a player's hands, moved and pressed frame by frame as a person would.
+using System;
+using FistVR;
+using quaternion.MrZippy;
+using UnityEngine;
+
+namespace Example
+{
+    public sealed class Player
+    {
+        private readonly Host host;
+        public Player(Host host) { this.host = host; }
+
+        /// <summary>
+        /// Moves the hand's tracked point toward a world position at the given speed, one frame at a time.
+        /// </summary>
+        public void Reach(FVRViveHand hand, Vector3 target, float speed = 0.5f)
+        {
+            for (int i = 0; i < 2000 && hand.transform.position != target; i++)
+            {
+                hand.transform.position = Vector3.MoveTowards(hand.transform.position, target, speed * Host.Frame);
+                EngineLoop.RunFrame(Host.Frame);
+            }
+        }
+
+        /// <summary>
+        /// Changes the hand's buttons, then lets a few frames pass.
+        /// </summary>
+        public void Press(FVRViveHand hand, Action<FVRViveHand.Controls> change, float seconds = 0.05f)
+        {
+            change(hand.Pressed);
+            host.Run(seconds);
+        }
+
+        /// <summary>
+        /// Picks the harness up, carries it to the back slot and lets go there.
+        /// </summary>
+        public void PutOn(ZippyHarness harness)
+        {
+            Reach(host.Right, harness.transform.position);
+            Press(host.Right, c => c.Grip = true);
+            Reach(host.Right, host.BackSlot.transform.position);
+            Press(host.Right, c => c.Grip = false, 0.1f);
+            Reach(host.Right, host.Rig.transform.TransformPoint(new Vector3(0.25f, 1.2f, 0.3f)));
+        }
+
+        /// <summary>
+        /// Takes the docked carabiner from the chest with the trigger.
+        /// </summary>
+        public void TakeCarabiner(FVRViveHand hand, ZippyHarness harness)
+        {
+            Reach(hand, harness.Carabiner.PickupPosition);
+            Press(hand, c => c.Trigger = true);
+        }
+
+        /// <summary>
+        /// Brings the held carabiner's clip to a point and lets go of the trigger.
+        /// </summary>
+        public void ClipOnto(FVRViveHand hand, ZippyHarness harness, Vector3 point)
+        {
+            Reach(hand, hand.transform.position + point - harness.Carabiner.ClipPoint.position);
+            Press(hand, c => c.Trigger = false);
+        }
+
+        /// <summary>
+        /// Swings the hand along a direction at a speed and lets go of the trigger mid-swing.
+        /// </summary>
+        public void Throw(FVRViveHand hand, Vector3 velocity)
+        {
+            for (int i = 0; i < 6; i++)
+            {
+                hand.transform.position += velocity * Host.Frame;
+                if (i == 4) hand.Pressed.Trigger = false;
+                EngineLoop.RunFrame(Host.Frame);
+            }
+        }
+    }
+}
