@@ -12,12 +12,16 @@ namespace Example
         public Player(Host host) { this.host = host; }
 
         /// <summary>
-        /// Moves the hand's tracked point toward a world position at the given speed, one frame at a time.
+        /// Moves the hand's tracked point toward a world position at the given speed, one frame at a time. A
+        /// body-relative reach keeps the target where it is relative to the rig, so a falling player still gets there.
         /// </summary>
-        public void Reach(FVRViveHand hand, Vector3 target, float speed = 0.5f)
+        public void Reach(FVRViveHand hand, Vector3 target, float speed = 0.5f, bool bodyRelative = false)
         {
-            for (int i = 0; i < 2000 && hand.transform.position != target; i++)
+            Vector3 local = host.Rig.transform.InverseTransformPoint(target);
+            for (int i = 0; i < 2000; i++)
             {
+                if (bodyRelative) target = host.Rig.transform.TransformPoint(local);
+                if (hand.transform.position == target) break;
                 hand.transform.position = Vector3.MoveTowards(hand.transform.position, target, speed * Host.Frame);
                 EngineLoop.RunFrame(Host.Frame);
             }
