@@ -16,17 +16,13 @@ namespace quaternion.MrZippy.Tests
         {
             host = World.Start();
             player = new Player(host);
-            harness = Items.Spawn<ZippyHarness>(ZippyHarness.ItemId, new Vector3(0.3f, 0.15f, 0.45f));
-            host.Run(0.2f);
-            player.PutOn(harness);
+            harness = World.Wear(host, player);
         }
 
         private void Attach()
         {
             Wear();
-            player.TakeCarabiner(host.Right, harness);
-            player.ClipOnto(host.Right, harness, host.GrabPoint.transform.position);
-            player.Reach(host.Right, host.Rig.transform.TransformPoint(new Vector3(0.25f, 1.2f, 0.3f)));
+            World.Attach(host, player, harness);
         }
 
         private float ChestToClip { get { return Vector3.Distance(harness.TetherOrigin, harness.Carabiner.ClipPoint.position); } }

@@ -71,13 +71,18 @@ namespace quaternion.MrZippy.Tests
         }
 
         [Fact]
-        public void DestroyingThePluginRemovesItsPatches()
+        public void DestroyingThePluginRetrievesTheHarnessAndRemovesItsPatchesAndTheChestPoint()
         {
             Example.Host host = World.Start();
+            Example.Player player = new Example.Player(host);
+            ZippyHarness harness = World.Wear(host, player);
+            World.Attach(host, player, harness);
+            Assert.Equal(HarnessState.Attached, harness.State);
             UnityEngine.Object.Destroy(host.Plugin.gameObject);
             EngineLoop.RunFrame(Example.Host.Frame);
             Assert.Empty(OwnedPatches());
-            Assert.Null(MrZippyPlugin.Instance);
+            Assert.Equal(HarnessState.Returning, harness.State);
+            Assert.Null(PlayerHarnessPoint.Instance);
         }
     }
 }
