@@ -63,6 +63,7 @@ namespace Example
             SphereCollider volume = grab.AddComponent<SphereCollider>();
             volume.isTrigger = true; volume.radius = 0.1f;
             GrabPoint = grab.AddComponent<FVRHandGrabPoint>();
+            GM.CurrentSceneSettings = new GameObject("Scene settings").AddComponent<FVRSceneSettings>();
         }
 
         private void BuildPlayer()

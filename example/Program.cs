@@ -1,5 +1,6 @@
 // The host's part: starts the plug-in in the stand-in host (its log goes to the console), then a player puts the
-// harness on, clips the carabiner onto a grab point, loses the floor, is caught by the rope and detaches.
+// harness on, clips the carabiner onto a grab point, loses the floor, is caught by the rope and detaches; back on
+// the floor, fires a support shell at the wall and clips onto its anchor.
 using System;
 using System.IO;
 using FistVR;
@@ -34,6 +35,21 @@ namespace Example
             Step("detached with the chest pad", harness);
             host.Run(1.5f);
             Step("carabiner reeled in", harness);
+
+            // Back on the floor, the left hand fires a support shell at the wall and the clip goes onto its anchor.
+            host.Floor.SetActive(true);
+            host.Rig.TeleportToPoint(Vector3.zero, true, Vector3.forward);
+            host.Run(0.5f);
+            player.Reach(host.Left, host.Rig.transform.TransformPoint(new Vector3(-0.25f, 1.2f, 0.3f)));
+            AttachableFirearm launcher = Items.Spawn<AttachableFirearm>(Items.M203Launcher, host.Left.transform.position);
+            player.Press(host.Left, c => c.Grip = true);
+            launcher.Chamber.SetRound(Items.Spawn<FVRFireArmRound>(SupportShellRound.M203Id, host.Left.transform.position));
+            SupportShellAnchor anchor = launcher.Chamber.ProxyRound.GetComponentInChildren<SupportShellAnchor>();
+            player.Press(host.Left, c => c.Trigger = true, 0.1f);
+            Console.WriteLine("support shell fired at the wall: anchor planted {0} at {1}", anchor.Planted, anchor.transform.position);
+            player.TakeCarabiner(host.Right, harness);
+            player.ClipOnto(host.Right, harness, anchor.transform.position);
+            Step("clipped onto the shell's anchor", harness);
         }
 
         private static void Step(string what, ZippyHarness harness)
