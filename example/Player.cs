@@ -63,14 +63,14 @@ namespace Example
         }
 
         /// <summary>
-        /// Swings the hand along a direction at a speed and lets go of the trigger mid-swing.
+        /// Swings the hand along a direction at a speed and lets go (trigger and grip) mid-swing.
         /// </summary>
         public void Throw(FVRViveHand hand, Vector3 velocity)
         {
             for (int i = 0; i < 6; i++)
             {
                 hand.transform.position += velocity * Host.Frame;
-                if (i == 4) hand.Pressed.Trigger = false;
+                if (i == 4) hand.Pressed.Trigger = hand.Pressed.Grip = false;
                 EngineLoop.RunFrame(Host.Frame);
             }
         }

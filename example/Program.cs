@@ -1,5 +1,6 @@
 // The host's part: starts the plug-in in the stand-in host (its log goes to the console), then a player puts the
-// harness on, clips the carabiner onto a grab point, loses the floor, is caught by the rope and detaches.
+// harness on, clips the carabiner onto a grab point, loses the floor, is caught by the rope and detaches; then throws
+// the climbing hook into the wall, climbs on it and takes it back.
 using System;
 using System.IO;
 using FistVR;
@@ -34,6 +35,24 @@ namespace Example
             Step("detached with the chest pad", harness);
             host.Run(1.5f);
             Step("carabiner reeled in", harness);
+
+            // The climbing hook: thrown head first at the wall, climbed on, then taken back with a held A/X.
+            host.Floor.SetActive(true);
+            host.Rig.TeleportToPoint(Vector3.zero, true, Vector3.forward);
+            host.Run(0.5f);
+            MrGrippy hook = Items.Spawn<MrGrippy>(MrGrippy.ItemId, host.Right.transform.position);
+            player.Press(host.Right, c => c.Grip = true);
+            player.Throw(host.Right, new Vector3(0f, 0f, 3f));
+            host.Run(0.4f);
+            Console.WriteLine("hook thrown at the wall: planted {0}, prongs deployed {1:P0}", hook.IsAttached, hook.Deployment);
+            player.Reach(host.Left, hook.ClimbPoint.transform.position);
+            player.Press(host.Left, c => c.Grip = true);
+            float start = host.Rig.transform.position.y;
+            for (int i = 0; i < 30; i++) { host.Left.transform.localPosition += Vector3.down * 0.01f; EngineLoop.RunFrame(Host.Frame); }
+            Console.WriteLine("left hand on its climb point pulls down: the player rises {0:F2} m", host.Rig.transform.position.y - start);
+            GM.Options.ControlOptions.CCM = ControlOptions.CoreControlMode.Streamlined;
+            player.Press(host.Left, c => c.AX = true, 0.4f);
+            Console.WriteLine("A/X held 0.4 s: hook in the left hand {0}, planted {1}", host.Left.CurrentInteractable == hook, hook.IsAttached);
         }
 
         private static void Step(string what, ZippyHarness harness)
