@@ -1,6 +1,6 @@
-// The host's part: starts the plug-in in the stand-in host (its log goes to the console), then a player puts the
-// harness on, clips the carabiner onto a grab point, loses the floor, is caught by the rope and detaches; back on
-// the floor, fires a support shell at the wall and clips onto its anchor.
+// The host's part: starts the plug-in in the stand-in host (its log goes to the console) and plays a few scenes as a
+// player would: the harness (worn, clipped onto a grab point, caught by the rope, detached), a support shell fired
+// at the wall and clipped onto, and the climbing hook thrown into the wall, climbed on and taken back.
 using System;
 using System.IO;
 using FistVR;
@@ -13,12 +13,32 @@ namespace Example
     {
         public static void Main()
         {
+            Harness();
+            Shells();
+            Hook();
+        }
+
+        private static Host Begin(string scene, out Player player)
+        {
+            Console.WriteLine("== " + scene);
             Host host = Host.Start(Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config"));
-            host.Run(2f);
-            Player player = new Player(host);
+            host.Run(0.5f);
+            player = new Player(host);
+            return host;
+        }
+
+        private static ZippyHarness Wear(Host host, Player player)
+        {
             ZippyHarness harness = Items.Spawn<ZippyHarness>(ZippyHarness.ItemId, new Vector3(0.3f, 0.15f, 0.45f));
             host.Run(0.2f);
             player.PutOn(harness);
+            return harness;
+        }
+
+        private static void Harness()
+        {
+            Host host = Begin("The harness", out Player player);
+            ZippyHarness harness = Wear(host, player);
             Step("harness worn at the back slot", harness);
             player.TakeCarabiner(host.Right, harness);
             Step("carabiner taken from the chest", harness);
@@ -28,19 +48,20 @@ namespace Example
             host.Floor.SetActive(false);
             host.Run(2f);
             Step("floor gone, caught by the rope", harness);
-            player.Reach(host.Left, PlayerHarnessPoint.Instance.Position);
+            player.Reach(host.Left, PlayerHarnessPoint.Instance.Position, 2f, true);
             host.Left.Pressed.TouchpadAxes = new Vector2(0f, 1f);
             player.Press(host.Left, c => c.Touchpad = true);
             player.Press(host.Left, c => c.Touchpad = false);
             Step("detached with the chest pad", harness);
             host.Run(1.5f);
             Step("carabiner reeled in", harness);
+        }
 
-            // Back on the floor, the left hand fires a support shell at the wall and the clip goes onto its anchor.
-            host.Floor.SetActive(true);
-            host.Rig.TeleportToPoint(Vector3.zero, true, Vector3.forward);
-            host.Run(0.5f);
-            player.Reach(host.Left, host.Rig.transform.TransformPoint(new Vector3(-0.25f, 1.2f, 0.3f)));
+        private static void Shells()
+        {
+            // The left hand fires a support shell at the wall and the clip goes onto its anchor.
+            Host host = Begin("A support shell", out Player player);
+            ZippyHarness harness = Wear(host, player);
             AttachableFirearm launcher = Items.Spawn<AttachableFirearm>(Items.M203Launcher, host.Left.transform.position);
             player.Press(host.Left, c => c.Grip = true);
             launcher.Chamber.SetRound(Items.Spawn<FVRFireArmRound>(SupportShellRound.M203Id, host.Left.transform.position));
@@ -50,6 +71,25 @@ namespace Example
             player.TakeCarabiner(host.Right, harness);
             player.ClipOnto(host.Right, harness, anchor.transform.position);
             Step("clipped onto the shell's anchor", harness);
+        }
+
+        private static void Hook()
+        {
+            // The climbing hook: thrown head first at the wall, climbed on, then taken back with a held A/X.
+            Host host = Begin("The climbing hook", out Player player);
+            MrGrippy hook = Items.Spawn<MrGrippy>(MrGrippy.ItemId, host.Right.transform.position);
+            player.Press(host.Right, c => c.Grip = true);
+            player.Throw(host.Right, new Vector3(0f, 0f, 3f));
+            host.Run(0.4f);
+            Console.WriteLine("hook thrown at the wall: planted {0}, prongs deployed {1:P0}", hook.IsAttached, hook.Deployment);
+            player.Reach(host.Left, hook.ClimbPoint.transform.position);
+            player.Press(host.Left, c => c.Grip = true);
+            float start = host.Rig.transform.position.y;
+            for (int i = 0; i < 30; i++) { host.Left.transform.localPosition += Vector3.down * 0.01f; EngineLoop.RunFrame(Host.Frame); }
+            Console.WriteLine("left hand on its climb point pulls down: the player rises {0:F2} m", host.Rig.transform.position.y - start);
+            GM.Options.ControlOptions.CCM = ControlOptions.CoreControlMode.Streamlined;
+            player.Press(host.Left, c => c.AX = true, 0.4f);
+            Console.WriteLine("A/X held 0.4 s: hook in the left hand {0}, planted {1}", host.Left.CurrentInteractable == hook, hook.IsAttached);
         }
 
         private static void Step(string what, ZippyHarness harness)
