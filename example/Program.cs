@@ -1,5 +1,6 @@
 // The host's part: starts the plug-in in the stand-in host (its log goes to the console), then a player puts the
-// harness on, clips the carabiner onto a grab point, loses the floor, is caught by the rope and detaches.
+// harness on, clips the carabiner onto a grab point, loses the floor, is caught by the rope and detaches; back on
+// the floor, a hard hat and the manual card are spawned and the card is pulled in with the laser.
 using System;
 using System.IO;
 using FistVR;
@@ -34,6 +35,18 @@ namespace Example
             Step("detached with the chest pad", harness);
             host.Run(1.5f);
             Step("carabiner reeled in", harness);
+
+            // Back on the floor: a hard hat and the manual card are spawned, and the card is pulled in by the laser.
+            host.Floor.SetActive(true);
+            host.Rig.TeleportToPoint(Vector3.zero, true, Vector3.forward);
+            ZippyHardHat hat = Items.Spawn<ZippyHardHat>(ZippyHardHat.ItemId, new Vector3(-0.6f, 0.3f, 0.6f));
+            ZippyManualCard card = Items.Spawn<ZippyManualCard>(ZippyManualCard.ItemId, new Vector3(0.6f, 0.1f, 0.8f));
+            host.Run(0.6f);
+            Console.WriteLine("hard hat fitted to the helmet      collider {0:F3} x {1:F3} x {2:F3} m", hat.Solid.size.x, hat.Solid.size.y, hat.Solid.size.z);
+            Console.WriteLine("manual card spawned                facing {0}, on layer {1}", card.transform.forward, LayerMask.LayerToName(card.gameObject.layer));
+            host.Right.transform.rotation = Quaternion.LookRotation(card.transform.position - host.Right.transform.position);
+            player.Press(host.Right, c => c.Grip = true);
+            Console.WriteLine("laser aimed at the card, grip      card in the right hand: {0}", host.Right.CurrentInteractable == card);
         }
 
         private static void Step(string what, ZippyHarness harness)

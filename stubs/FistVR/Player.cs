@@ -320,8 +320,9 @@ namespace FistVR
                 }
                 else if (ClosestPossibleInteractable == null)
                 {
+                    // The laser sees trigger volumes too, as interactables' grab volumes are triggers.
                     LaserHit = null;
-                    if (Physics.Raycast(transform.position, transform.forward, out RaycastHit hit, 10f, LaserMask, QueryTriggerInteraction.Ignore))
+                    if (Physics.Raycast(transform.position, transform.forward, out RaycastHit hit, 10f, LaserMask, QueryTriggerInteraction.Collide))
                     {
                         LaserHit = hit.collider;
                         FVRPhysicalObject obj = Input.IsGrabDown ? hit.collider.GetComponentInParent<FVRPhysicalObject>() : null;
