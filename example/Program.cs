@@ -1,6 +1,7 @@
 // The host's part: starts the plug-in in the stand-in host (its log goes to the console) and plays a few scenes as a
 // player would: the harness (worn, clipped onto a grab point, caught by the rope, detached), a support shell fired
-// at the wall and clipped onto, and the climbing hook thrown into the wall, climbed on and taken back.
+// at the wall and clipped onto, the climbing hook thrown into the wall, climbed on and taken back, the hard hat and
+// the manual card pulled in with the laser.
 using System;
 using System.IO;
 using FistVR;
@@ -16,6 +17,7 @@ namespace Example
             Harness();
             Shells();
             Hook();
+            Gear();
         }
 
         private static Host Begin(string scene, out Player player)
@@ -90,6 +92,20 @@ namespace Example
             GM.Options.ControlOptions.CCM = ControlOptions.CoreControlMode.Streamlined;
             player.Press(host.Left, c => c.AX = true, 0.4f);
             Console.WriteLine("A/X held 0.4 s: hook in the left hand {0}, planted {1}", host.Left.CurrentInteractable == hook, hook.IsAttached);
+        }
+
+        private static void Gear()
+        {
+            // The hard hat builds its look from the game's helmet; the laser pulls the manual card into the hand.
+            Host host = Begin("The hard hat and the manual card", out Player player);
+            ZippyHardHat hat = Items.Spawn<ZippyHardHat>(ZippyHardHat.ItemId, new Vector3(-0.6f, 0.3f, 0.6f));
+            ZippyManualCard card = Items.Spawn<ZippyManualCard>(ZippyManualCard.ItemId, new Vector3(0.6f, 0.1f, 0.8f));
+            host.Run(0.6f);
+            Console.WriteLine("hard hat fitted to the helmet      collider {0:F3} x {1:F3} x {2:F3} m", hat.Solid.size.x, hat.Solid.size.y, hat.Solid.size.z);
+            Console.WriteLine("manual card spawned                facing {0}, on layer {1}", card.transform.forward, LayerMask.LayerToName(card.gameObject.layer));
+            host.Right.transform.rotation = Quaternion.LookRotation(card.transform.position - host.Right.transform.position);
+            player.Press(host.Right, c => c.Grip = true);
+            Console.WriteLine("laser aimed at the card, grip      card in the right hand: {0}", host.Right.CurrentInteractable == card);
         }
 
         private static void Step(string what, ZippyHarness harness)

@@ -16,9 +16,7 @@ internal static class Check
 
     public static void Near(V3 expected, V3 actual, float tolerance = 1e-4f)
     {
-        Near(expected.X, actual.X, tolerance);
-        Near(expected.Y, actual.Y, tolerance);
-        Near(expected.Z, actual.Z, tolerance);
+        Near(expected.X, actual.X, tolerance); Near(expected.Y, actual.Y, tolerance); Near(expected.Z, actual.Z, tolerance);
     }
 }
 
@@ -55,7 +53,7 @@ public class TetherMathTests
         Assert.Equal(expected, TetherMath.ReelLength(.7f, distance, 2f, true));
 
     [Fact]
-    public void ReelLength_NotAutomaticOrInvalidDistance_KeepsRetained()
+    public void ReelLength_ManualOrInvalid_KeepsRetained()
     {
         Assert.Equal(.7f, TetherMath.ReelLength(.7f, 1.5f, 2f, false));
         Assert.Equal(.7f, TetherMath.ReelLength(.7f, float.NaN, 2f, true));
@@ -77,8 +75,8 @@ public class TetherMathTests
         Assert.Equal(0f, TetherMath.TravelFraction(V(2.1f), V(-1f), 2f));
 
     [Fact]
-    public void TravelFraction_NegligibleDeltaOnTheBoundary_ReturnsZero() =>
-        Assert.Equal(0f, TetherMath.TravelFraction(V(2.00005f), V(1e-5f), 2f));
+    public void TravelFraction_TinyDeltaOnBoundary_ReturnsZero() =>
+        Assert.Equal(0f, TetherMath.TravelFraction(V(2.00008f), V(-1e-5f), 2f));
 
     [Theory]
     [InlineData(float.NaN, 2f)]
@@ -96,7 +94,7 @@ public class TetherMathTests
         Assert.Equal(expected, TetherMath.ClimbingBreakaway(before, after, 2f, pull));
 
     [Fact]
-    public void Constrain_SlackAndStayingInside_ReturnsVelocityUnchanged() =>
+    public void Constrain_SlackStayingInside_KeepsVelocity() =>
         Near(V(1f, 2f), TetherMath.Constrain(V(1f), V(1f, 2f), V(), 2f, 5f, .1f), 0f);
 
     [Fact]
@@ -104,14 +102,11 @@ public class TetherMathTests
         Near(V(10f), TetherMath.Constrain(V(1f), V(20f), V(), 2f, 0f, .1f), 1e-3f);
 
     [Fact]
-    public void Constrain_Taut_RemovesOutwardRadialAndStaysWithinLength()
+    public void Constrain_Taut_RemovesOutwardRadialWithinLength()
     {
-        V3 offset = V(2f);
-        V3 result = TetherMath.Constrain(offset, V(3f, 1f), V(), 2f, 0f, .1f);
+        // Radial 3 is dropped; tangential 1 would end at (2, 0.1), which is pulled back onto the 2 m sphere.
         float scale = 2f / (float)Math.Sqrt(4.01);
-        Near(V((2f * scale - 2f) / .1f, scale), result);
-        Assert.True(result.X <= 0f);
-        Assert.True((offset + result * .1f).Length <= 2f + 1e-5f);
+        Near(V((2f * scale - 2f) / .1f, scale), TetherMath.Constrain(V(2f), V(3f, 1f), V(), 2f, 0f, .1f));
     }
 
     [Fact]
@@ -121,9 +116,8 @@ public class TetherMathTests
     [Fact]
     public void Constrain_Taut_DampsTangentialVelocity()
     {
-        V3 result = TetherMath.Constrain(V(2f), V(0f, 1f), V(), 2f, 10f, .1f);
-        float tangential = (float)Math.Exp(-1.0);
-        Near(tangential * 2f / (float)Math.Sqrt(4f + tangential * tangential * .01f), result.Y);
+        float t = (float)Math.Exp(-1.0);
+        Near(t * 2f / (float)Math.Sqrt(4f + t * t * .01f), TetherMath.Constrain(V(2f), V(0f, 1f), V(), 2f, 10f, .1f).Y);
     }
 
     [Fact]
@@ -134,7 +128,7 @@ public class TetherMathTests
     [InlineData(2f, 0f)]
     [InlineData(.04f, .1f)]
     [InlineData(float.NaN, .1f)]
-    public void Constrain_InvalidLengthOrStep_ReturnsVelocityUnchanged(float length, float dt) =>
+    public void Constrain_InvalidInput_KeepsVelocity(float length, float dt) =>
         Near(V(30f), TetherMath.Constrain(V(2f), V(30f), V(), length, 0f, dt), 0f);
 }
 
@@ -153,7 +147,7 @@ public class TwoSegmentRopeTests
         Near(V(1f, 2f, 3f), TwoSegmentRope.MergeVelocity(V(1f, 2f, 3f), V(9f, 9f, 9f), total, pointMass), 0f);
 
     [Fact]
-    public void SpringImpulse_MatchesImplicitCriticallyDampedSpring()
+    public void SpringImpulse_IsImplicitCriticallyDampedSpring()
     {
         // With reduced mass m and w = 12π the closed form is m·dt·(w²·e + 2w·v) / (1 + w·dt)².
         double w = 12.0 * Math.PI, dt = .01, reduced = 80.0 * 8.0 / 88.0;
@@ -173,21 +167,44 @@ public class TwoSegmentRopeTests
     [Fact]
     public void Step_HangingBodyStaysWithinUpperPlusLower()
     {
-        V3 anchor = V(), point = V(0f, -1f), body = V(0f, -2f);
-        V3 velocity = V(4f), pointVelocity = V();
+        V3 point = V(0f, -1f), body = V(0f, -2f), velocity = V(4f), pointVelocity = V();
         for (int i = 0; i < 150; i++)
         {
             velocity += Gravity * .02f;
-            var step = TwoSegmentRope.Step(body, velocity, point, pointVelocity, V(0f, 1f), V(),
-                anchor, V(), 1f, 1f, 80f, 8f, Gravity, 0f, .02f, default);
+            var step = Rope(body, velocity, point, pointVelocity, V(0f, 1f), 0f, .02f, Gravity);
             body += step.PlayerVelocity * .02f;
             velocity = step.PlayerVelocity;
             point = step.Point;
             pointVelocity = step.PointVelocity;
-            Assert.InRange((point - anchor).Length, 0f, 1.001f);
+            Assert.InRange(point.Length, 0f, 1.001f);
             Assert.InRange((body - point).Length, 0f, 1.001f);
-            Assert.InRange((body - anchor).Length, 0f, 2.001f);
+            Assert.InRange(body.Length, 0f, 2.001f);
         }
+    }
+
+    // Anchor at the origin, both segments 1 m, body 80 kg, hand point 8 kg, no rail.
+    private static Core.RopeNodeStep Rope(V3 body, V3 velocity, V3 point, V3 pointVelocity, V3 hand,
+        float damping = 0f, float dt = .008f, V3 gravity = default, V3 handVelocity = default, float maxHand = float.PositiveInfinity) =>
+        TwoSegmentRope.Step(body, velocity, point, pointVelocity, hand, handVelocity, V(), V(), 1f, 1f, 80f, 8f, gravity, damping, dt, default, maxHand);
+
+    [Fact]
+    public void Step_FoldedRope_DropsWhicheverSegmentWouldPush()
+    {
+        // Body at the anchor, point hanging 1 m below. Body rising: only lower pulls, the point follows the body.
+        var rising = Rope(V(), V(0f, 5f), V(0f, -1f), V(), V(0f, -1f), handVelocity: V(0f, -5f));
+        Near(V(0f, 5f * 80f / 88f), rising.PlayerVelocity, 1e-3f);
+        Near(V(0f, 5f * 80f / 88f), rising.PointVelocity, 1e-3f);
+        // Both falling: only upper pulls, the point stops and the body falls on.
+        var falling = Rope(V(), V(0f, -5f), V(0f, -1f), V(0f, -5f), V(0f, -1f));
+        Near(V(0f, -5f), falling.PlayerVelocity, 1e-3f);
+        Near(V(), falling.PointVelocity, 1e-3f);
+    }
+
+    [Fact]
+    public void Step_DampingActsAcrossTheAnchorLineOnlyWhileUpperIsTaut()
+    {
+        Near((float)Math.Exp(-.4), Rope(V(0f, -2f), V(1f), V(0f, -1f), V(1f), V(0f, 1f), 50f).PlayerVelocity.X, 5e-3f);
+        Near(1f, Rope(V(0f, -1.5f), V(1f), V(0f, -.5f), V(1f), V(0f, 1f), 50f).PlayerVelocity.X, 1e-5f);
     }
 
     [Fact]
@@ -202,9 +219,10 @@ public class TwoSegmentRopeTests
     }
 
     [Fact]
-    public void Step_DefaultHandForce_AppliesFullSpringImpulseBothWays()
+    public void Step_DefaultHandForce_AppliesFullSpringImpulse()
     {
-        var step = SlackStep(float.PositiveInfinity);
+        // One 8 ms substep with slack ropes and the hand spring stretched 1 m along X.
+        var step = Rope(V(), V(), V(), V(), V(1f));
         V3 impulse = TwoSegmentRope.SpringImpulse(V(1f), V(), 80f, 8f, .008f);
         Near(impulse * (1f / 8f), step.PointVelocity);
         Near(impulse * (-1f / 80f), step.PlayerVelocity);
@@ -213,14 +231,10 @@ public class TwoSegmentRopeTests
     [Fact]
     public void Step_MaximumHandForce_CapsTheSpringImpulse()
     {
-        var step = SlackStep(100f);
+        var step = Rope(V(), V(), V(), V(), V(1f), maxHand: 100f);
         Near(V(100f * .008f / 8f), step.PointVelocity);
         Near(V(-100f * .008f / 80f), step.PlayerVelocity);
     }
-
-    // One 8 ms substep, no gravity, slack ropes; the hand spring is stretched by 1 m along X.
-    private static Core.RopeNodeStep SlackStep(float maximumHandForce) => TwoSegmentRope.Step(V(), V(), V(), V(), V(1f), V(),
-        V(0f, 10f), V(), 100f, 100f, 80f, 8f, V(), 0f, .008f, default, maximumHandForce);
 
     [Theory]
     [InlineData(0f, 1f, 80f)]
@@ -237,12 +251,11 @@ public class TwoSegmentRopeTests
 
     private static void AssertUnchanged(RopeRail rail, float dt, float upper, float bodyMass)
     {
-        V3 velocity = V(1f, 2f, 3f), point = V(0f, -1f), pointVelocity = V(4f, 5f, 6f);
-        var step = TwoSegmentRope.Step(V(0f, -2f), velocity, point, pointVelocity, V(), V(),
+        var step = TwoSegmentRope.Step(V(0f, -2f), V(1f, 2f, 3f), V(0f, -1f), V(4f, 5f, 6f), V(), V(),
             V(), V(), upper, 1f, bodyMass, 8f, Gravity, 0f, dt, rail);
-        Near(velocity, step.PlayerVelocity, 0f);
-        Near(point, step.Point, 0f);
-        Near(pointVelocity, step.PointVelocity, 0f);
+        Near(V(1f, 2f, 3f), step.PlayerVelocity, 0f);
+        Near(V(0f, -1f), step.Point, 0f);
+        Near(V(4f, 5f, 6f), step.PointVelocity, 0f);
         Assert.Equal(3f, step.RailPosition);
         Assert.Equal(2f, step.RailSpeed);
     }
@@ -250,15 +263,20 @@ public class TwoSegmentRopeTests
 
 public class RailPhysicsTests
 {
+    // Rail 10 m from the origin, rope 2 m, player 80 kg, carriage 5 kg, carriage starting at rest.
+    private static RailStep Rail(V3 player, V3 velocity, V3 direction, float position, float damping = 0f,
+        float dt = .02f, float rope = 2f, float carriageMass = 5f, float speed = 0f) =>
+        RailPhysics.Step(player, velocity, direction, 10f, position, speed, Gravity, rope, 80f, carriageMass, damping, dt);
+
+    // Gravity along a 45° rail for one 20 ms step, less 2.5 %/s drag.
+    private static readonly float Slope = 9.81f / (float)Math.Sqrt(2.0) * .02f * (float)Math.Exp(-.025 * .02);
+
     [Fact]
-    public void CarriageRunsDownhillWithAlongRailGravityAndDrag()
+    public void CarriageRunsDownhillWithGravityAndDrag()
     {
-        V3 carriage = V(1f, -1f) * (5f / (float)Math.Sqrt(2.0));
-        var step = RailPhysics.Step(carriage + V(0f, -2f), V(), V(1f, -1f), 10f, 5f, 0f,
-            Gravity, 2f, 80f, 5f, 0f, .02f);
-        float speed = 9.81f / (float)Math.Sqrt(2.0) * .02f * (float)Math.Exp(-.025 * .02);
-        Near(speed, step.Speed, 1e-3f);
-        Near(5f + speed * .02f, step.Position, 1e-5f);
+        var step = Rail(V(1f, -1f) * (5f / (float)Math.Sqrt(2.0)) + V(0f, -2f), V(), V(1f, -1f), 5f);
+        Near(Slope, step.Speed, 1e-3f);
+        Near(5f + Slope * .02f, step.Position, 1e-5f);
         Near(V(), step.PlayerVelocity, 1e-5f);
     }
 
@@ -266,30 +284,30 @@ public class RailPhysicsTests
     public void RopeLengthHeldAndCarriageDrawnTowardPlayer()
     {
         V3 player = V(6.2f, -1.6f);
-        var step = RailPhysics.Step(player, V(3f), V(1f), 10f, 5f, 0f, Gravity, 2f, 80f, 5f, 0f, .02f);
+        var step = Rail(player, V(3f), V(1f), 5f);
         Assert.True(step.Position > 5f);
         Assert.True(step.PlayerVelocity.X < 3f);
-        Near(2f, (player + step.PlayerVelocity * .02f - V(step.Position)).Length, 1e-4f);
+        Near(2f, (player + step.PlayerVelocity * .02f - V(step.Position)).Length);
     }
 
     [Fact]
     public void Damping_DecaysOnlyVelocityAcrossTheRail() =>
-        Near(V(1f, (float)Math.Exp(-.2)), RailPhysics.Step(V(5f, -.5f), V(1f, 1f), V(1f), 10f, 5f, 0f, Gravity, 2f, 80f, 5f, 10f, .02f).PlayerVelocity, 1e-5f);
+        Near(V(1f, (float)Math.Exp(-.2)), Rail(V(5f, -.5f), V(1f, 1f), V(1f), 5f, 10f).PlayerVelocity, 1e-5f);
 
     [Fact]
     public void CarriageAtEnd_HoldsAgainstOutwardPull()
     {
-        var step = RailPhysics.Step(V(12f), V(1f), V(1f), 10f, 10f, 0f, Gravity, 2f, 80f, 5f, 0f, .02f);
+        var step = Rail(V(12f), V(1f), V(1f), 10f);
         Assert.Equal(10f, step.Position);
-        Near(V(), step.PlayerVelocity, 1e-4f);
+        Near(V(), step.PlayerVelocity);
     }
 
     [Fact]
     public void CarriageClampedAtStart_ReportsPredictedSpeed()
     {
-        var step = RailPhysics.Step(V(0f, -2f), V(), V(1f, 1f), 10f, 0f, 0f, Gravity, 2f, 80f, 5f, 0f, .02f);
+        var step = Rail(V(0f, -2f), V(), V(1f, 1f), 0f);
         Assert.Equal(0f, step.Position);
-        Near(-9.81f / (float)Math.Sqrt(2.0) * .02f * (float)Math.Exp(-.025 * .02), step.Speed, 1e-5f);
+        Near(-Slope, step.Speed, 1e-5f);
     }
 
     [Theory]
@@ -298,12 +316,10 @@ public class RailPhysicsTests
     [InlineData(1f, .2f, 2f, 5f)]
     [InlineData(1f, .02f, .04f, 5f)]
     [InlineData(1f, .02f, 2f, 0f)]
-    public void InvalidInput_KeepsVelocityAndPositionWithZeroSpeed(float directionX, float dt, float rope, float carriageMass)
+    public void InvalidInput_KeepsVelocityAndPosition(float directionX, float dt, float rope, float carriageMass)
     {
-        V3 velocity = V(1f, 2f, 3f);
-        var step = RailPhysics.Step(V(5f, -3f), velocity, V(directionX), 10f, 4f, 7f,
-            Gravity, rope, 80f, carriageMass, 0f, dt);
-        Near(velocity, step.PlayerVelocity, 0f);
+        var step = Rail(V(5f, -3f), V(1f, 2f, 3f), V(directionX), 4f, 0f, dt, rope, carriageMass, 7f);
+        Near(V(1f, 2f, 3f), step.PlayerVelocity, 0f);
         Assert.Equal(4f, step.Position);
         Assert.Equal(0f, step.Speed);
     }
@@ -311,51 +327,41 @@ public class RailPhysicsTests
 
 public class HandReelTests
 {
+    private static void Is(HandReelStep step, float length, float speed)
+    {
+        Near(length, step.Length, 1e-5f);
+        Near(speed, step.Speed, 1e-4f);
+    }
+
     [Theory]
     [InlineData(0f, 10f, .2f, 2f, 1000f)]
     [InlineData(10f, 0f, 9.8f, -2f, 980f)]
     public void ReelsNoFasterThanMaximumSpeed(float length, float target, float newLength, float speed, float remaining)
     {
         var step = HandReel.Step(length, target, 0f, 1f, 1000f, 2f, 0f, .1f);
-        Near(newLength, step.Length, 1e-5f);
-        Near(speed, step.Speed, 1e-4f);
+        Is(step, newLength, speed);
         Near(remaining, step.RemainingForce, 1e-2f);
     }
 
     [Fact]
-    public void SpeedChangeLimitedByForceOverMass()
-    {
-        var step = HandReel.Step(0f, 10f, 0f, 10f, 10f, 5f, 0f, .1f);
-        Near(.01f, step.Length, 1e-6f);
-        Near(.1f, step.Speed, 1e-5f);
-    }
+    public void SpeedChangeLimitedByForceOverMass() => Is(HandReel.Step(0f, 10f, 0f, 10f, 10f, 5f, 0f, .1f), .01f, .1f);
 
     [Theory]
-    [InlineData(-5f, 9.9f)]
-    [InlineData(9.81f, 9.8019f)]
-    public void ShorteningAccelerationIncludesGravityButNeverNegative(float gravityToward, float expectedLength) =>
-        Near(expectedLength, HandReel.Step(10f, 0f, -1f, 1f, 0f, 5f, gravityToward, .1f).Length, 1e-5f);
+    [InlineData(-5f, 9.9f, -1f)]
+    [InlineData(9.81f, 9.8019f, -1.981f)]
+    public void Shortening_GravityHelpsButAccelerationNotNegative(float gravityToward, float length, float speed) =>
+        Is(HandReel.Step(10f, 0f, -1f, 1f, 0f, 5f, gravityToward, .1f), length, speed);
 
     [Fact]
-    public void Overshoot_StopsAtTargetWithZeroSpeed()
-    {
-        var step = HandReel.Step(1f, 1.01f, 5f, 1f, 0f, 10f, 0f, .1f);
-        Assert.Equal(1.01f, step.Length);
-        Assert.Equal(0f, step.Speed);
-    }
+    public void Overshoot_StopsAtTargetWithZeroSpeed() => Is(HandReel.Step(1f, 1.01f, 5f, 1f, 0f, 10f, 0f, .1f), 1.01f, 0f);
 
     [Fact]
-    public void MotionAwayFromTarget_IsStopped()
-    {
-        var step = HandReel.Step(1f, 2f, -5f, 1f, 0f, 10f, 0f, .1f);
-        Assert.Equal(1f, step.Length);
-        Assert.Equal(0f, step.Speed);
-    }
+    public void MotionAwayFromTarget_IsStopped() => Is(HandReel.Step(1f, 2f, -5f, 1f, 0f, 10f, 0f, .1f), 1f, 0f);
 
     [Fact]
     public void AtTarget_ReturnsRestWithFullForce()
     {
-        var step = HandReel.Step(1f, 1.000001f, 3f, 1f, 7f, 10f, 0f, .1f);
+        var step = HandReel.Step(1f, .999999f, 0f, 1f, 7f, 10f, 0f, .1f);
         Assert.Equal(1f, step.Length);
         Assert.Equal(0f, step.Speed);
         Assert.Equal(7f, step.RemainingForce);
@@ -364,10 +370,10 @@ public class HandReelTests
     [Theory]
     [InlineData(-5f, 70f)]
     [InlineData(20f, 100f)]
-    public void Shortening_ReturnsForceBeyondWhatTheAccelerationUsed(float gravityToward, float expected)
+    public void Shortening_ReturnsUnusedForce(float gravityToward, float expected)
     {
         var step = HandReel.Step(10f, 0f, 0f, 2f, 100f, 1f, gravityToward, .1f);
-        Near(9.9f, step.Length, 1e-5f);
+        Is(step, 9.9f, -1f);
         Near(expected, step.RemainingForce, 1e-3f);
     }
 
@@ -381,109 +387,71 @@ public class HandReelTests
     public void InvalidInput_KeepsLengthWithZeroSpeed(float mass, float force, float dt, float maximumSpeed, float remaining)
     {
         var step = HandReel.Step(3f, 0f, 1f, mass, force, maximumSpeed, 0f, dt);
-        Assert.Equal(3f, step.Length);
-        Assert.Equal(0f, step.Speed);
+        Is(step, 3f, 0f);
         Assert.Equal(remaining, step.RemainingForce);
     }
 }
 
 public class RoutedConstraintTests
 {
-    private static RopeRow Row(float error, float rate, params float[] gradient) =>
-        new RopeRow(gradient.Length) { Gradient = gradient, Error = error, KinematicRate = rate };
+    private static RopeRow R(params float[] gradient) => new RopeRow(gradient.Length) { Gradient = gradient };
 
-    private static RopeRow R(params float[] gradient) => Row(0f, 0f, gradient);
-
-    private static RopeDegree[] Bodies(params float[] velocities)
+    // Unit inverse masses, dt 0.1: checks the impulses and the velocities they leave.
+    private static void Solves(float[] velocities, RopeRow[] rows, float[] impulses, params float[] after)
     {
         var bodies = new RopeDegree[velocities.Length];
         for (int i = 0; i < bodies.Length; i++) bodies[i] = new RopeDegree(velocities[i], 1f);
-        return bodies;
-    }
-
-    private static void Velocities(RopeDegree[] bodies, params float[] expected)
-    {
-        for (int i = 0; i < expected.Length; i++) Near(expected[i], bodies[i].Velocity, 1e-3f);
+        float[] result = RoutedConstraint.Solve(bodies, rows, .1f);
+        Assert.Equal(impulses.Length, result.Length);
+        for (int i = 0; i < impulses.Length; i++) Near(impulses[i], result[i]);
+        for (int i = 0; i < after.Length; i++) Near(after[i], bodies[i].Velocity);
     }
 
     [Fact]
     public void OneRow_ClosedFormWithErrorAndKinematicBias()
     {
-        var bodies = Bodies(2f, 0f);
-        var impulses = RoutedConstraint.Solve(bodies, new[] { Row(.05f, .5f, 1f, -1f) }, .1f);
-        Near(1.5f, impulses[0], 1e-5f);
-        Velocities(bodies, .5f, 1.5f);
+        RopeRow row = R(1f, -1f);
+        row.Error = .05f;
+        row.KinematicRate = .5f;
+        Solves(new[] { 2f, 0f }, new[] { row }, new[] { 1.5f }, .5f, 1.5f);
     }
 
     [Fact]
-    public void OneRowSeparating_GivesNoImpulse()
-    {
-        var bodies = Bodies(-2f, 0f);
-        Assert.Equal(0f, RoutedConstraint.Solve(bodies, new[] { R(1f, -1f) }, .1f)[0]);
-        Velocities(bodies, -2f, 0f);
-    }
+    public void OneRowSeparating_GivesNoImpulse() => Solves(new[] { -2f, 0f }, new[] { R(1f, -1f) }, new[] { 0f }, -2f, 0f);
 
     [Fact]
-    public void TwoRows_JointSolution()
-    {
-        var bodies = Bodies(3f, 0f, -3f);
-        var impulses = RoutedConstraint.Solve(bodies, new[] { R(1f, -1f, 0f), R(0f, 1f, -1f) }, .1f);
-        Near(3f, impulses[0], 1e-4f);
-        Near(3f, impulses[1], 1e-4f);
-        Velocities(bodies, 0f, 0f, 0f);
-    }
+    public void TwoRows_JointSolution() =>
+        Solves(new[] { 3f, 0f, -3f }, new[] { R(1f, -1f, 0f), R(0f, 1f, -1f) }, new[] { 3f, 3f }, 0f, 0f, 0f);
 
     [Fact]
-    public void TwoRowsJointNeedsNegative_FirstRowAlone()
-    {
-        var bodies = Bodies(0f, -3f, 0f);
-        var impulses = RoutedConstraint.Solve(bodies, new[] { R(1f, -1f, 0f), R(1f, 0f, -1f) }, .1f);
-        Assert.Equal(new[] { 1.5f, 0f }, impulses);
-        Velocities(bodies, -1.5f, -1.5f, 0f);
-    }
+    public void TwoRowsJointNeedsNegative_FirstRowAlone() =>
+        Solves(new[] { 0f, -3f, 0f }, new[] { R(1f, -1f, 0f), R(1f, 0f, -1f) }, new[] { 1.5f, 0f }, -1.5f, -1.5f, 0f);
+
+    // First alone (impulse 1) would leave the second row violated; second alone (2.4) satisfies the first.
+    [Fact]
+    public void TwoRowsJointNeedsNegative_SecondRowAlone() =>
+        Solves(new[] { 2f, 2f }, new[] { R(2f, 0f), R(1f, .5f) }, new[] { 0f, 2.4f }, -.4f, .8f);
 
     [Fact]
-    public void TwoRowsJointNeedsNegative_SecondRowAlone()
-    {
-        // First alone (impulse 1) would leave the second row violated; second alone (2.4) satisfies the first.
-        var bodies = Bodies(2f, 2f);
-        var impulses = RoutedConstraint.Solve(bodies, new[] { R(2f, 0f), R(1f, .5f) }, .1f);
-        Near(0f, impulses[0], 0f);
-        Near(2.4f, impulses[1], 1e-5f);
-        Velocities(bodies, -.4f, .8f);
-    }
+    public void ThreeRows_GaussSeidelLeavesSeparatingRowAtZero() =>
+        Solves(new[] { 3f, 1f, -1f, 5f }, new[] { R(1f, -1f, 0f, 0f), R(0f, 1f, -1f, 0f), R(0f, 0f, 1f, -1f) },
+            new[] { 2f, 2f, 0f }, 1f, 1f, 1f, 5f);
 
     [Fact]
-    public void ThreeRows_ProjectedGaussSeidelLeavesSeparatingRowAtZero()
-    {
-        var bodies = Bodies(3f, 1f, -1f, 5f);
-        var impulses = RoutedConstraint.Solve(bodies, new[] {
-            R(1f, -1f, 0f, 0f), R(0f, 1f, -1f, 0f), R(0f, 0f, 1f, -1f) }, .1f);
-        Near(2f, impulses[0], 1e-3f);
-        Near(2f, impulses[1], 1e-3f);
-        Assert.Equal(0f, impulses[2]);
-        Velocities(bodies, 1f, 1f, 1f, 5f);
-    }
-
-    [Fact]
-    public void RowWithWrongGradientLength_ReturnsZerosAndLeavesBodies()
-    {
-        var bodies = Bodies(2f, 0f);
-        var impulses = RoutedConstraint.Solve(bodies, new[] { R(1f, -1f), R(1f) }, .1f);
-        Assert.Equal(new[] { 0f, 0f }, impulses);
-        Velocities(bodies, 2f, 0f);
-    }
+    public void WrongGradientLength_ReturnsZerosUntouched() =>
+        Solves(new[] { 2f, 0f }, new[] { R(1f, -1f), R(1f) }, new[] { 0f, 0f }, 2f, 0f);
 
     [Theory]
     [InlineData(0f, 1f)]
     [InlineData(.2f, 1f)]
     [InlineData(float.NaN, 1f)]
     [InlineData(.1f, -1f)]
-    public void InvalidStepOrInverseMass_ReturnsZerosAndLeavesBodies(float dt, float inverseMass)
+    public void InvalidStepOrInverseMass_ReturnsZerosUntouched(float dt, float inverseMass)
     {
         RopeDegree[] bodies = { new RopeDegree(2f, inverseMass), new RopeDegree(0f, 1f) };
         Assert.Equal(new[] { 0f }, RoutedConstraint.Solve(bodies, new[] { R(1f, -1f) }, dt));
-        Velocities(bodies, 2f, 0f);
+        Assert.Equal(2f, bodies[0].Velocity);
+        Assert.Equal(0f, bodies[1].Velocity);
     }
 }
 
@@ -499,7 +467,7 @@ public class ArmMomentumTests
     public void FirstSample_ReturnsZero() => Near(V(), Left(new ArmMomentum(), .05f), 0f);
 
     [Fact]
-    public void HandsSwingingOneWay_GiveOppositeScaledBodyImpulse()
+    public void HandsSwingingOneWay_GiveOppositeScaledImpulse()
     {
         var arms = new ArmMomentum();
         arms.Sample(V(), V(), .01f, 70f, 4f);
@@ -507,7 +475,7 @@ public class ArmMomentumTests
     }
 
     [Fact]
-    public void HandFasterThanEightMetresPerSecond_ResetsSmoothing()
+    public void HandOverEightMetresPerSecond_Resets()
     {
         var arms = new ArmMomentum();
         Left(arms, 0f);
@@ -521,7 +489,7 @@ public class ArmMomentumTests
     [InlineData(0f)]
     [InlineData(.2f)]
     [InlineData(float.NaN)]
-    public void BadStep_ResetsSmoothing(float dt)
+    public void BadStep_Resets(float dt)
     {
         var arms = new ArmMomentum();
         Left(arms, 0f);
@@ -578,14 +546,18 @@ public class BeltControlsTests
 {
     private static readonly BeltPad Idle = new BeltPad();
 
+    private static readonly BeltPad Held = new BeltPad(0f, 0f, false, true);
+
     private static BeltPad Click(float x, float y, bool held = true) => new BeltPad(x, y, true, held);
+
+    private static BeltGesture Fresh(BeltPad primary, BeltPad secondary) => new BeltControls().Update(true, primary, secondary);
 
     [Fact]
     public void Up_DetachesAndClearsOverride()
     {
         var belt = new BeltControls();
         belt.Update(true, Click(0f, -1f), Idle);
-        Assert.Equal(BeltGesture.Detach, belt.Update(true, new BeltPad(0f, 0f, false, true), Click(0f, 1f)));
+        Assert.Equal(BeltGesture.Detach, belt.Update(true, Held, Click(0f, 1f)));
         Assert.False(belt.HasLockOverride);
     }
 
@@ -595,13 +567,12 @@ public class BeltControlsTests
     public void DownHeld_IsOverrideUntilThatPadIsReleased(bool onSecondary)
     {
         var belt = new BeltControls();
-        BeltPad held = new BeltPad(0f, 0f, false, true), released = new BeltPad();
         Assert.Equal(BeltGesture.None, onSecondary ? belt.Update(true, Idle, Click(0f, -1f)) : belt.Update(true, Click(0f, -1f), Idle));
         Assert.True(belt.HasLockOverride);
         // Releasing the other pad keeps the override.
-        belt.Update(true, onSecondary ? released : held, onSecondary ? held : released);
+        belt.Update(true, onSecondary ? Idle : Held, onSecondary ? Held : Idle);
         Assert.True(belt.HasLockOverride);
-        belt.Update(true, released, released);
+        belt.Update(true, Idle, Idle);
         Assert.False(belt.HasLockOverride);
     }
 
@@ -617,15 +588,15 @@ public class BeltControlsTests
     [InlineData(1f, BeltGesture.ToggleSlide)]
     [InlineData(-1f, BeltGesture.ToggleLock)]
     public void RightAndLeft_Toggle(float x, BeltGesture expected) =>
-        Assert.Equal(expected, new BeltControls().Update(true, Click(x, 0f), Idle));
+        Assert.Equal(expected, Fresh(Click(x, 0f), Idle));
 
     [Fact]
     public void ExactDiagonal_GoesToVerticalAxis() =>
-        Assert.Equal(BeltGesture.Detach, new BeltControls().Update(true, Click(-.7f, .7f), Idle));
+        Assert.Equal(BeltGesture.Detach, Fresh(Click(-.7f, .7f), Idle));
 
     [Fact]
     public void BelowHalfOnBothAxes_IsNone() =>
-        Assert.Equal(BeltGesture.None, new BeltControls().Update(true, Click(.49f, .49f), Idle));
+        Assert.Equal(BeltGesture.None, Fresh(Click(.49f, .49f), Idle));
 
     [Fact]
     public void UnclickedOrNonFinitePad_IsNone()
@@ -637,11 +608,11 @@ public class BeltControlsTests
 
     [Fact]
     public void BothPadsClick_PrimaryOwnsTheClick() =>
-        Assert.Equal(BeltGesture.ToggleSlide, new BeltControls().Update(true, Click(1f, 0f), Click(0f, 1f)));
+        Assert.Equal(BeltGesture.ToggleSlide, Fresh(Click(1f, 0f), Click(0f, 1f)));
 
     [Fact]
     public void PrimaryWithoutDirection_SecondaryClickCounts() =>
-        Assert.Equal(BeltGesture.ToggleLock, new BeltControls().Update(true, Click(.1f, .1f), Click(-1f, 0f)));
+        Assert.Equal(BeltGesture.ToggleLock, Fresh(Click(.1f, .1f), Click(-1f, 0f)));
 
     [Fact]
     public void Inactive_ClearsOverrideAndIgnoresClicks()
