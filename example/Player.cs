@@ -24,6 +24,20 @@ namespace Example
         }
 
         /// <summary>
+        /// Moves the hand by an offset within the tracked space (relative to the rig, which may itself move), one
+        /// frame at a time.
+        /// </summary>
+        public void Pull(FVRViveHand hand, Vector3 offset, float speed = 0.5f)
+        {
+            Vector3 target = hand.transform.localPosition + host.Rig.transform.InverseTransformVector(offset);
+            for (int i = 0; i < 2000 && hand.transform.localPosition != target; i++)
+            {
+                hand.transform.localPosition = Vector3.MoveTowards(hand.transform.localPosition, target, speed * Host.Frame);
+                EngineLoop.RunFrame(Host.Frame);
+            }
+        }
+
+        /// <summary>
         /// Changes the hand's buttons, then lets a few frames pass.
         /// </summary>
         public void Press(FVRViveHand hand, Action<FVRViveHand.Controls> change, float seconds = 0.05f)

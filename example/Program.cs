@@ -1,7 +1,9 @@
 // The host's part: starts the plug-in in the stand-in host (its log goes to the console), then a player puts the
-// harness on, clips the carabiner onto a grab point, loses the floor, is caught by the rope and detaches.
+// harness on, clips the carabiner onto a grab point, loses the floor, is caught by the rope and detaches; then moves
+// the chest point and hauls on the rope.
 using System;
 using System.IO;
+using System.Linq;
 using FistVR;
 using quaternion.MrZippy;
 using UnityEngine;
@@ -12,7 +14,8 @@ namespace Example
     {
         public static void Main()
         {
-            Host host = Host.Start(Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config"));
+            string config = Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config");
+            Host host = Host.Start(config);
             host.Run(2f);
             Player player = new Player(host);
             ZippyHarness harness = Items.Spawn<ZippyHarness>(ZippyHarness.ItemId, new Vector3(0.3f, 0.15f, 0.45f));
@@ -34,6 +37,27 @@ namespace Example
             Step("detached with the chest pad", harness);
             host.Run(1.5f);
             Step("carabiner reeled in", harness);
+
+            // Back on the floor: move the chest point 5 cm up (grip + trigger + pad click, then let go), clip on
+            // again and haul 20 cm of rope in (grip + trigger on the rope, pulling toward the chest).
+            host.Floor.SetActive(true);
+            host.Rig.TeleportToPoint(Vector3.zero, true, Vector3.forward);
+            PlayerHarnessPoint point = PlayerHarnessPoint.Instance;
+            player.Reach(host.Left, point.Position);
+            player.Press(host.Left, c => c.Grip = c.Trigger = true);
+            player.Press(host.Left, c => c.Touchpad = true);
+            player.Reach(host.Left, point.Position + new Vector3(0f, 0.05f, 0f));
+            player.Press(host.Left, c => c.Grip = c.Trigger = c.Touchpad = false);
+            Console.WriteLine("chest point moved, config file: {0}", File.ReadAllLines(Host.ConfigFile(config)).First(l => l.StartsWith("Local Y")));
+            player.TakeCarabiner(host.Right, harness);
+            player.ClipOnto(host.Right, harness, host.GrabPoint.transform.position);
+            Step("clipped on again", harness);
+            Vector3 rope = harness.Carabiner.RopePosition - harness.TetherOrigin;
+            player.Reach(host.Right, harness.TetherOrigin + rope * 0.5f);
+            player.Press(host.Right, c => c.Grip = c.Trigger = true);
+            player.Pull(host.Right, -rope.normalized * 0.2f);
+            host.Run(0.5f);
+            Step("hauled in on the rope", harness);
         }
 
         private static void Step(string what, ZippyHarness harness)

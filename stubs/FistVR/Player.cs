@@ -27,7 +27,12 @@ namespace FistVR
         public virtual void FVRFixedUpdate() { }
         public virtual bool IsInteractable() => true;
         public virtual bool DoesFunctionAsGrabPoint() => false;
-        public virtual void BeginInteraction(FVRViveHand hand) { m_hand = hand; IsHeld = true; SetLastGrabHandPos(hand.Input.Pos); }
+        // Taken by another hand, the object leaves the hand that held it.
+        public virtual void BeginInteraction(FVRViveHand hand)
+        {
+            if (IsHeld && m_hand != null && m_hand != hand && m_hand.CurrentInteractable == this) m_hand.ForceSetInteractable(null);
+            m_hand = hand; IsHeld = true; SetLastGrabHandPos(hand.Input.Pos);
+        }
         public virtual void UpdateInteraction(FVRViveHand hand) { }
         public virtual void EndInteraction(FVRViveHand hand) { m_hand = null; IsHeld = false; }
         public virtual Vector3 GetLastGrabHandPos() => m_lastGrabHandPos;
