@@ -28,6 +28,15 @@ namespace Example
         }
 
         /// <summary>
+        /// Moves the hand by an offset within the tracked space (relative to the rig, which may itself move), one
+        /// frame at a time.
+        /// </summary>
+        public void Pull(FVRViveHand hand, Vector3 offset, float speed = 0.5f)
+        {
+            Reach(hand, hand.transform.position + offset, speed, true);
+        }
+
+        /// <summary>
         /// Changes the hand's buttons, then lets a few frames pass.
         /// </summary>
         public void Press(FVRViveHand hand, Action<FVRViveHand.Controls> change, float seconds = 0.05f)

@@ -1,9 +1,11 @@
 // The host's part: starts the plug-in in the stand-in host (its log goes to the console) and plays a few scenes as a
-// player would: the harness (worn, clipped onto a grab point, caught by the rope, detached), a support shell fired
+// player would: the harness (worn, clipped onto a grab point, caught by the rope, detached), its controls (the
+// chest point moved, the rope hauled in), a support shell fired
 // at the wall and clipped onto, the climbing hook thrown into the wall, climbed on and taken back, the hard hat and
 // the manual card pulled in with the laser.
 using System;
 using System.IO;
+using System.Linq;
 using FistVR;
 using quaternion.MrZippy;
 using UnityEngine;
@@ -14,16 +16,21 @@ namespace Example
     {
         public static void Main()
         {
+            // Each run starts from the default settings; the controls scene saves a moved chest point.
+            File.Delete(Host.ConfigFile(Config));
             Harness();
+            Controls();
             Shells();
             Hook();
             Gear();
         }
 
+        private static readonly string Config = Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config");
+
         private static Host Begin(string scene, out Player player)
         {
             Console.WriteLine("== " + scene);
-            Host host = Host.Start(Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config"));
+            Host host = Host.Start(Config);
             host.Run(0.5f);
             player = new Player(host);
             return host;
@@ -57,6 +64,30 @@ namespace Example
             Step("detached with the chest pad", harness);
             host.Run(1.5f);
             Step("carabiner reeled in", harness);
+        }
+
+        private static void Controls()
+        {
+            // Move the chest point 5 cm up (grip + trigger + pad click, then let go), clip on and haul 20 cm of rope
+            // in (grip + trigger on the rope, pulling toward the chest).
+            Host host = Begin("The harness controls", out Player player);
+            ZippyHarness harness = Wear(host, player);
+            PlayerHarnessPoint point = PlayerHarnessPoint.Instance;
+            player.Reach(host.Left, point.Position);
+            player.Press(host.Left, c => c.Grip = c.Trigger = true);
+            player.Press(host.Left, c => c.Touchpad = true);
+            player.Reach(host.Left, point.Position + new Vector3(0f, 0.05f, 0f));
+            player.Press(host.Left, c => c.Grip = c.Trigger = c.Touchpad = false);
+            Console.WriteLine("chest point moved, config file: {0}", File.ReadAllLines(Host.ConfigFile(Config)).First(l => l.StartsWith("Local Y")));
+            player.TakeCarabiner(host.Right, harness);
+            player.ClipOnto(host.Right, harness, host.GrabPoint.transform.position);
+            Step("clipped on", harness);
+            Vector3 rope = harness.Carabiner.RopePosition - harness.TetherOrigin;
+            player.Reach(host.Right, harness.TetherOrigin + rope * 0.5f);
+            player.Press(host.Right, c => c.Grip = c.Trigger = true);
+            player.Pull(host.Right, -rope.normalized * 0.2f);
+            host.Run(0.5f);
+            Step("hauled in on the rope", harness);
         }
 
         private static void Shells()
