@@ -1,6 +1,6 @@
 // The host's part: starts the plug-in in the stand-in host (its log goes to the console) and plays a few scenes as a
 // player would: the harness (worn, clipped onto a grab point, caught by the rope, detached), its controls (the
-// chest point moved, the rope hauled in), a support shell fired
+// chest point moved, the rope hauled in), the rope in the world (a snap turn, a post it bends on), a support shell fired
 // at the wall and clipped onto, the climbing hook thrown into the wall, climbed on and taken back, the hard hat and
 // the manual card pulled in with the laser.
 using System;
@@ -20,6 +20,7 @@ namespace Example
             File.Delete(Host.ConfigFile(Config));
             Harness();
             Controls();
+            World();
             Shells();
             Hook();
             Gear();
@@ -38,7 +39,7 @@ namespace Example
 
         private static ZippyHarness Wear(Host host, Player player)
         {
-            ZippyHarness harness = Items.Spawn<ZippyHarness>(ZippyHarness.ItemId, new Vector3(0.3f, 0.15f, 0.45f));
+            ZippyHarness harness = Items.Spawn<ZippyHarness>(ZippyHarness.ItemId, host.Rig.transform.TransformPoint(new Vector3(0.3f, 0.15f, 0.45f)));
             host.Run(0.2f);
             player.PutOn(harness);
             return harness;
@@ -88,6 +89,24 @@ namespace Example
             player.Pull(host.Right, -rope.normalized * 0.2f);
             host.Run(0.5f);
             Step("hauled in on the rope", harness);
+        }
+
+        private static void World()
+        {
+            // Clipped to a point ahead, the player turns in place, then walks past a post.
+            Host host = Begin("The rope in the world", out Player player);
+            host.Rig.TeleportToPoint(new Vector3(10f, 0f, 0f), true, Vector3.forward);
+            ZippyHarness harness = Wear(host, player);
+            Host.Box("Post", new Vector3(10.3f, 1f, 0.5f), new Vector3(0.1f, 2f, 0.1f));
+            WorldItems.GrabPoint("Post anchor", new Vector3(10f, 1.25f, 0.85f));
+            player.TakeCarabiner(host.Right, harness);
+            player.ClipOnto(host.Right, harness, new Vector3(10f, 1.25f, 0.85f));
+            Vector3 pivot = harness.TetherOrigin, neck = host.Body.NeckJointTransform.position;
+            host.Rig.TeleportToPoint(new Vector3(neck.x, host.Rig.transform.position.y, neck.z), false, Vector3.right);
+            Console.WriteLine("snap turn moved the tether pivot {0:F4} m", Vector3.Distance(pivot, harness.TetherOrigin));
+            WorldItems.Walk(host, new Vector3(0.6f, 0f, 0f), 0.5f);
+            Step("walked past a post", harness);
+            Console.WriteLine("the rope bends on {0} of the post's edges", harness.Rope.positionCount - 2);
         }
 
         private static void Shells()
