@@ -37,6 +37,19 @@ namespace Example
         }
 
         /// <summary>
+        /// Walks in the play space: the head and both hands move together by the offset, a step each frame.
+        /// </summary>
+        public void Walk(Vector3 offset, float speed = 1f)
+        {
+            int frames = Mathf.Max(1, Mathf.CeilToInt(offset.magnitude / (speed * Host.Frame)));
+            for (int i = 0; i < frames; i++)
+            {
+                foreach (Transform t in new[] { host.Head, host.Left.transform, host.Right.transform }) t.position += offset / frames;
+                EngineLoop.RunFrame(Host.Frame);
+            }
+        }
+
+        /// <summary>
         /// Changes the hand's buttons, then lets a few frames pass.
         /// </summary>
         public void Press(FVRViveHand hand, Action<FVRViveHand.Controls> change, float seconds = 0.05f)

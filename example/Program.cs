@@ -104,7 +104,7 @@ namespace Example
             Vector3 pivot = harness.TetherOrigin, neck = host.Body.NeckJointTransform.position;
             host.Rig.TeleportToPoint(new Vector3(neck.x, host.Rig.transform.position.y, neck.z), false, Vector3.right);
             Console.WriteLine("snap turn moved the tether pivot {0:F4} m", Vector3.Distance(pivot, harness.TetherOrigin));
-            WorldItems.Walk(host, new Vector3(0.6f, 0f, 0f), 0.5f);
+            player.Walk(new Vector3(0.6f, 0f, 0f), 0.5f);
             Step("walked past a post", harness);
             Console.WriteLine("the rope bends on {0} of the post's edges", harness.Rope.positionCount - 2);
         }

@@ -78,18 +78,5 @@ namespace Example
             physical.Size = FVRPhysicalObject.FVRPhysicalObjectSize.Medium;
             return physical;
         }
-
-        /// <summary>
-        /// Walks in the play space: the head and both hands move together by the offset, a step each frame.
-        /// </summary>
-        public static void Walk(Host host, Vector3 offset, float speed = 1f)
-        {
-            int frames = Mathf.Max(1, Mathf.CeilToInt(offset.magnitude / (speed * Host.Frame)));
-            for (int i = 0; i < frames; i++)
-            {
-                foreach (Transform t in new[] { host.Head, host.Left.transform, host.Right.transform }) t.position += offset / frames;
-                EngineLoop.RunFrame(Host.Frame);
-            }
-        }
     }
 }

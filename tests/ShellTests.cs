@@ -62,7 +62,7 @@ namespace quaternion.MrZippy.Tests
         }
 
         [Fact]
-        public void J24_AShellsAnchorRidesAtItsEyeAndMovesIntoTheChamber()
+        public void AShellsAnchorRidesAtItsEyeAndMovesIntoTheChamber()
         {
             Start();
             FVRFireArmRound round = Loose<FVRFireArmRound>(SupportShellRound.M203Id, new Vector3(0f, 1f, 0.5f));
@@ -88,7 +88,7 @@ namespace quaternion.MrZippy.Tests
         }
 
         [Fact]
-        public void J25_EitherLauncherPlantsTheAnchorInTheWallAndTheCaseTakesItsSpentShape()
+        public void EitherLauncherPlantsTheAnchorInTheWallAndTheCaseTakesItsSpentShape()
         {
             Start();
             foreach (string launcher in new[] { Items.M203Launcher, Items.GPLauncher })
@@ -132,7 +132,7 @@ namespace quaternion.MrZippy.Tests
         }
 
         [Fact]
-        public void J26_APlantedAnchorTakesTheClipAndAClimbingHand()
+        public void APlantedAnchorTakesTheClipAndAClimbingHand()
         {
             Start();
             ZippyHarness harness = Wear();
@@ -182,7 +182,7 @@ namespace quaternion.MrZippy.Tests
         }
 
         [Fact]
-        public void J27_EjectedCookedOffAndCopiedShellsTakeTheirAnchors()
+        public void EjectedCookedOffAndCopiedShellsTakeTheirAnchors()
         {
             Start();
             FVRFireArmChamber chamber = Loose<FVRFireArm>(Items.GPLauncher, new Vector3(1f, 0.1f, 0f)).Chamber;
@@ -229,7 +229,7 @@ namespace quaternion.MrZippy.Tests
         }
 
         [Fact]
-        public void J28_BothShellsCarryTheStockRoundsAudioAndThePanelListsTheirClass()
+        public void BothShellsCarryTheStockRoundsAudioAndThePanelListsTheirClass()
         {
             AccessTools.Property(typeof(SupportShellRound), "NativeAudioReady").SetValue(null, false);
             Start();

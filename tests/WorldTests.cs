@@ -65,7 +65,7 @@ namespace quaternion.MrZippy.Tests
         private List<Vector3> WalkPast()
         {
             ClipToNewPoint(new Vector3(10f, 1.25f, 0.85f));
-            WorldItems.Walk(host, new Vector3(0.6f, 0f, 0f), 0.5f);
+            player.Walk(new Vector3(0.6f, 0f, 0f), 0.5f);
             List<Vector3> points = new List<Vector3>();
             harness.GetRopePoints(points);
             return points.GetRange(1, points.Count - 2);
@@ -74,7 +74,7 @@ namespace quaternion.MrZippy.Tests
         private static readonly Vector3 PostAt = new Vector3(10.3f, 1f, 0.5f), PostSize = new Vector3(0.1f, 2f, 0.1f);
 
         [Fact]
-        public void J14_ABoxInTheWayTakesTheRopeOnItsEdgesAndTheRoutedLengthHolds()
+        public void ABoxInTheWayTakesTheRopeOnItsEdgesAndTheRoutedLengthHolds()
         {
             Wear(Spot);
             Collider post = Host.Box("Post", PostAt, PostSize).GetComponent<Collider>();
@@ -105,7 +105,7 @@ namespace quaternion.MrZippy.Tests
             Host.Box("Post", PostAt, PostSize);
             WalkPast();
             // A quick step out of the post's shadow clears the straight line in one frame.
-            WorldItems.Walk(host, new Vector3(0.2f, 0f, 0.26f), 100f);
+            player.Walk(new Vector3(0.2f, 0f, 0.26f), 100f);
             host.Run(0.04f);
             Assert.True(harness.RestCount > 0);
             host.Run(0.04f);
@@ -122,7 +122,7 @@ namespace quaternion.MrZippy.Tests
         }
 
         [Fact]
-        public void J15_OnASlopingRailTheBrakeHoldsTheClipAndReleasedItRunsDownhillOntoTheNextRail()
+        public void OnASlopingRailTheBrakeHoldsTheClipAndReleasedItRunsDownhillOntoTheNextRail()
         {
             Wear(Spot);
             FVRHandGrabPoint[] rails = WorldItems.Rails(new Vector3(10f, 2.2f, 0.15f), new Vector3(0f, -0.3f, 1f));
@@ -143,7 +143,7 @@ namespace quaternion.MrZippy.Tests
         }
 
         [Fact]
-        public void J16_TheChestDrivenIntoAWallStaysOutTheRigMovedBackAndItsSpeedIntoItRemoved()
+        public void TheChestDrivenIntoAWallStaysOutTheRigMovedBackAndItsSpeedIntoItRemoved()
         {
             Wear(Vector3.zero);
             ClipOn(host.GrabPoint.transform.position);
@@ -155,7 +155,7 @@ namespace quaternion.MrZippy.Tests
             Assert.InRange(Chest.z, 0.94f, 0.956f);
             Assert.True(Velocity.z < 0.05f);
             float rig = host.Rig.transform.position.z;
-            WorldItems.Walk(host, new Vector3(0f, 0f, 0.2f));
+            player.Walk(new Vector3(0f, 0f, 0.2f));
             Assert.InRange(Chest.z, 0.94f, 0.956f);
             Assert.True(host.Rig.transform.position.z < rig - 0.15f);
             Assert.True(PlayerHarnessPoint.Instance.CollisionOffset.magnitude < 0.001f);
@@ -179,7 +179,7 @@ namespace quaternion.MrZippy.Tests
         }
 
         [Fact]
-        public void J17_AHeldGunStrikingAWallPushesTheHangingPlayerAway()
+        public void AHeldGunStrikingAWallPushesTheHangingPlayerAway()
         {
             Assert.True(StrikeWithGun(true).IsHeld);
             Assert.True(harness.GunContactImpulses > 0);
@@ -211,7 +211,7 @@ namespace quaternion.MrZippy.Tests
         }
 
         [Fact]
-        public void J18_SwingingBothArmsOneWayOnALockedRopeMovesTheBodyTheOtherWay()
+        public void SwingingBothArmsOneWayOnALockedRopeMovesTheBodyTheOtherWay()
         {
             SwingArms(false);
             Assert.True(Velocity.x < -0.08f);
@@ -227,7 +227,7 @@ namespace quaternion.MrZippy.Tests
         private Vector3 Neck => host.Body.NeckJointTransform.position;
 
         [Fact]
-        public void J19_ASnapTurnWhileAttachedKeepsTheTetherPivot()
+        public void ASnapTurnWhileAttachedKeepsTheTetherPivot()
         {
             Wear(Spot);
             ClipToNewPoint(new Vector3(10f, 2f, 0.3f));
