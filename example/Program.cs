@@ -17,7 +17,7 @@ namespace Example
         public static void Main()
         {
             // Each run starts from the default settings; the controls scene saves a moved chest point.
-            File.Delete(Host.ConfigFile(Config));
+            if (File.Exists(Host.ConfigFile(Config))) File.Delete(Host.ConfigFile(Config));
             Harness();
             Controls();
             World();
