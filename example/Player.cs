@@ -71,6 +71,17 @@ namespace Example
         }
 
         /// <summary>
+        /// A harness from the item database, picked up from the floor beside the player and worn at the back slot.
+        /// </summary>
+        public ZippyHarness WearHarness()
+        {
+            ZippyHarness harness = Items.Spawn<ZippyHarness>(ZippyHarness.ItemId, host.Rig.transform.TransformPoint(new Vector3(0.3f, 0.15f, 0.45f)));
+            host.Run(0.2f);
+            PutOn(harness);
+            return harness;
+        }
+
+        /// <summary>
         /// Takes the docked carabiner from the chest with the trigger.
         /// </summary>
         public void TakeCarabiner(FVRViveHand hand, ZippyHarness harness)

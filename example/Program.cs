@@ -37,18 +37,10 @@ namespace Example
             return host;
         }
 
-        private static ZippyHarness Wear(Host host, Player player)
-        {
-            ZippyHarness harness = Items.Spawn<ZippyHarness>(ZippyHarness.ItemId, host.Rig.transform.TransformPoint(new Vector3(0.3f, 0.15f, 0.45f)));
-            host.Run(0.2f);
-            player.PutOn(harness);
-            return harness;
-        }
-
         private static void Harness()
         {
             Host host = Begin("The harness", out Player player);
-            ZippyHarness harness = Wear(host, player);
+            ZippyHarness harness = player.WearHarness();
             Step("harness worn at the back slot", harness);
             player.TakeCarabiner(host.Right, harness);
             Step("carabiner taken from the chest", harness);
@@ -72,7 +64,7 @@ namespace Example
             // Move the chest point 5 cm up (grip + trigger + pad click, then let go), clip on and haul 20 cm of rope
             // in (grip + trigger on the rope, pulling toward the chest).
             Host host = Begin("The harness controls", out Player player);
-            ZippyHarness harness = Wear(host, player);
+            ZippyHarness harness = player.WearHarness();
             PlayerHarnessPoint point = PlayerHarnessPoint.Instance;
             player.Reach(host.Left, point.Position);
             player.Press(host.Left, c => c.Grip = c.Trigger = true);
@@ -96,7 +88,7 @@ namespace Example
             // Clipped to a point ahead, the player turns in place, then walks past a post.
             Host host = Begin("The rope in the world", out Player player);
             host.Rig.TeleportToPoint(new Vector3(10f, 0f, 0f), true, Vector3.forward);
-            ZippyHarness harness = Wear(host, player);
+            ZippyHarness harness = player.WearHarness();
             Host.Box("Post", new Vector3(10.3f, 1f, 0.5f), new Vector3(0.1f, 2f, 0.1f));
             WorldItems.GrabPoint("Post anchor", new Vector3(10f, 1.25f, 0.85f));
             player.TakeCarabiner(host.Right, harness);
@@ -113,7 +105,7 @@ namespace Example
         {
             // The left hand fires a support shell at the wall and the clip goes onto its anchor.
             Host host = Begin("A support shell", out Player player);
-            ZippyHarness harness = Wear(host, player);
+            ZippyHarness harness = player.WearHarness();
             AttachableFirearm launcher = Items.Spawn<AttachableFirearm>(Items.M203Launcher, host.Left.transform.position);
             player.Press(host.Left, c => c.Grip = true);
             launcher.Chamber.SetRound(Items.Spawn<FVRFireArmRound>(SupportShellRound.M203Id, host.Left.transform.position));

@@ -22,9 +22,7 @@ namespace quaternion.MrZippy.Tests
             host = World.Start();
             GM.Options.ControlOptions.CCM = streamlined ? ControlOptions.CoreControlMode.Streamlined : ControlOptions.CoreControlMode.Standard;
             player = new Player(host);
-            harness = Items.Spawn<ZippyHarness>(ZippyHarness.ItemId, new Vector3(0.3f, 0.15f, 0.45f));
-            host.Run(0.2f);
-            player.PutOn(harness);
+            harness = player.WearHarness();
         }
 
         // Worn and clipped onto the wall's grab point, standing on the floor, hands at rest.

@@ -137,9 +137,7 @@ namespace quaternion.MrZippy.Tests
         {
             Begin();
             ZippyHardHat hat = Dropped<ZippyHardHat>(ZippyHardHat.ItemId, new Vector3(0.2f, 0.1f, 0.8f));
-            ZippyHarness harness = Items.Spawn<ZippyHarness>(ZippyHarness.ItemId, new Vector3(0.3f, 0.15f, 0.45f));
-            host.Run(0.2f);
-            player.PutOn(harness);
+            ZippyHarness harness = player.WearHarness();
             player.TakeCarabiner(host.Right, harness);
             Vector3 left = host.Left.transform.position;
             player.Reach(host.Right, Vector3.Lerp(left, hat.transform.position, 0.3f));

@@ -16,7 +16,7 @@ namespace quaternion.MrZippy.Tests
         {
             host = World.Start();
             player = new Player(host);
-            harness = World.Wear(host, player);
+            harness = player.WearHarness();
         }
 
         private void Attach()
@@ -207,9 +207,7 @@ namespace quaternion.MrZippy.Tests
             host = World.Start();
             player = new Player(host);
             host.BackSlot.Type = FVRQuickBeltSlot.QuickbeltSlotType.Standard;
-            harness = Items.Spawn<ZippyHarness>(ZippyHarness.ItemId, new Vector3(0.3f, 0.15f, 0.45f));
-            host.Run(0.2f);
-            player.PutOn(harness);
+            harness = player.WearHarness();
             Assert.Null(harness.QuickbeltSlot);
             Assert.False(harness.PlayerCarried);
         }

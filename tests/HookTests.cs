@@ -182,9 +182,7 @@ namespace quaternion.MrZippy.Tests
         public void TheHarnessClipsOntoTheClimbPointAndAHandsSpawnLockCopyTakesTheTetherOver()
         {
             MrGrippy hook = Plant();
-            ZippyHarness harness = Items.Spawn<ZippyHarness>(ZippyHarness.ItemId, new Vector3(0.3f, 0.15f, 0.45f));
-            host.Run(0.2f);
-            player.PutOn(harness);
+            ZippyHarness harness = player.WearHarness();
             player.TakeCarabiner(host.Right, harness);
             player.ClipOnto(host.Right, harness, hook.ClimbPoint.transform.position);
             Assert.Equal(HarnessState.Attached, harness.State);

@@ -75,7 +75,7 @@ namespace quaternion.MrZippy.Tests
         {
             Example.Host host = World.Start();
             Example.Player player = new Example.Player(host);
-            ZippyHarness harness = World.Wear(host, player);
+            ZippyHarness harness = player.WearHarness();
             World.Attach(host, player, harness);
             Assert.Equal(HarnessState.Attached, harness.State);
             UnityEngine.Object.Destroy(host.Plugin.gameObject);

@@ -54,9 +54,7 @@ namespace quaternion.MrZippy.Tests
 
         private ZippyHarness Wear()
         {
-            ZippyHarness harness = Items.Spawn<ZippyHarness>(ZippyHarness.ItemId, new Vector3(0.3f, 0.15f, 0.45f));
-            host.Run(0.2f);
-            player.PutOn(harness);
+            ZippyHarness harness = player.WearHarness();
             player.TakeCarabiner(host.Right, harness);
             return harness;
         }

@@ -22,17 +22,6 @@ namespace quaternion.MrZippy.Tests
         internal static string Config() { return Host.ConfigFile(folder); }
 
         /// <summary>
-        /// A harness from the item database, picked up from the floor and worn at the back slot.
-        /// </summary>
-        internal static ZippyHarness Wear(Host host, Player player)
-        {
-            ZippyHarness harness = Items.Spawn<ZippyHarness>(ZippyHarness.ItemId, new Vector3(0.3f, 0.15f, 0.45f));
-            host.Run(0.2f);
-            player.PutOn(harness);
-            return harness;
-        }
-
-        /// <summary>
         /// The worn harness's carabiner taken from the chest and clipped onto the level's grab point.
         /// </summary>
         internal static void Attach(Host host, Player player, ZippyHarness harness)

@@ -26,9 +26,7 @@ namespace quaternion.MrZippy.Tests
             host = World.Start();
             player = new Player(host);
             host.Rig.TeleportToPoint(at, true, Vector3.forward);
-            harness = Items.Spawn<ZippyHarness>(ZippyHarness.ItemId, at + new Vector3(0.3f, 0.15f, 0.45f));
-            host.Run(0.2f);
-            player.PutOn(harness);
+            harness = player.WearHarness();
         }
 
         private void ClipToNewPoint(Vector3 point)
