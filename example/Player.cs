@@ -82,6 +82,19 @@ namespace Example
         }
 
         /// <summary>
+        /// A classic touchpad click in a direction with the left hand at the chest point; the hand then goes back.
+        /// </summary>
+        public void ChestPad(Vector2 direction)
+        {
+            Vector3 rest = host.Left.transform.localPosition;
+            Reach(host.Left, PlayerHarnessPoint.Instance.Position, 2f, true);
+            host.Left.Pressed.TouchpadAxes = direction;
+            Press(host.Left, c => c.Touchpad = true);
+            Press(host.Left, c => c.Touchpad = false);
+            Reach(host.Left, host.Rig.transform.TransformPoint(rest), 2f, true);
+        }
+
+        /// <summary>
         /// Takes the docked carabiner from the chest with the trigger.
         /// </summary>
         public void TakeCarabiner(FVRViveHand hand, ZippyHarness harness)

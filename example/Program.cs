@@ -50,10 +50,7 @@ namespace Example
             host.Floor.SetActive(false);
             host.Run(2f);
             Step("floor gone, caught by the rope", harness);
-            player.Reach(host.Left, PlayerHarnessPoint.Instance.Position, 2f, true);
-            host.Left.Pressed.TouchpadAxes = new Vector2(0f, 1f);
-            player.Press(host.Left, c => c.Touchpad = true);
-            player.Press(host.Left, c => c.Touchpad = false);
+            player.ChestPad(new Vector2(0f, 1f));
             Step("detached with the chest pad", harness);
             host.Run(1.5f);
             Step("carabiner reeled in", harness);

@@ -27,18 +27,6 @@ namespace quaternion.MrZippy.Tests
 
         private float ChestToClip { get { return Vector3.Distance(harness.TetherOrigin, harness.Carabiner.ClipPoint.position); } }
 
-        /// <summary>
-        /// A classic touchpad click in a direction with the left hand at the chest point.
-        /// </summary>
-        private void ChestPad(Vector2 direction)
-        {
-            player.Reach(host.Left, PlayerHarnessPoint.Instance.Position, 2f, true);
-            host.Left.Pressed.TouchpadAxes = direction;
-            player.Press(host.Left, c => c.Touchpad = true);
-            player.Press(host.Left, c => c.Touchpad = false);
-            player.Reach(host.Left, host.Rig.transform.TransformPoint(new Vector3(-0.25f, 1.2f, 0.3f)), 2f, true);
-        }
-
         [Fact]
         public void ReleasedAtTheBackSlotTheHarnessIsWornWithItsChestPointAndNativeSlots()
         {
@@ -159,13 +147,13 @@ namespace quaternion.MrZippy.Tests
         {
             Attach();
             float locked = harness.LockedLength;
-            ChestPad(new Vector2(-1f, 0f));
+            player.ChestPad(new Vector2(-1f, 0f));
             Assert.False(harness.LineLocked);
             host.Floor.SetActive(false);
             host.Run(0.4f);
             Assert.True(harness.LockedLength > locked + 0.3f);
             Assert.Equal(ChestToClip, harness.LockedLength, 2);
-            ChestPad(new Vector2(-1f, 0f));
+            player.ChestPad(new Vector2(-1f, 0f));
             Assert.True(harness.LineLocked);
             float held = harness.LockedLength;
             host.Run(1f);
@@ -177,7 +165,7 @@ namespace quaternion.MrZippy.Tests
         public void DetachingReelsTheClipIntoTheDockWithinASecond()
         {
             Attach();
-            ChestPad(new Vector2(0f, 1f));
+            player.ChestPad(new Vector2(0f, 1f));
             Assert.Equal(HarnessState.Returning, harness.State);
             host.Run(1f);
             Assert.Equal(HarnessState.Docked, harness.State);

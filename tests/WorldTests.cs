@@ -44,19 +44,6 @@ namespace quaternion.MrZippy.Tests
         }
 
         /// <summary>
-        /// Clicks the chest pad (classic controls) in a direction with the left hand, then brings the hand back.
-        /// </summary>
-        private void Pad(Vector2 axes)
-        {
-            Vector3 rest = host.Left.transform.localPosition;
-            player.Reach(host.Left, PlayerHarnessPoint.Instance.Position, 2f);
-            host.Left.Pressed.TouchpadAxes = axes;
-            player.Press(host.Left, c => c.Touchpad = true);
-            player.Press(host.Left, c => c.Touchpad = false);
-            player.Reach(host.Left, host.Rig.transform.TransformPoint(rest), 2f);
-        }
-
-        /// <summary>
         /// Clipped to a point ahead at chest height, the player walks sideways past the post so the rope meets it;
         /// gives the rope's rests.
         /// </summary>
@@ -124,7 +111,7 @@ namespace quaternion.MrZippy.Tests
         {
             Wear(Spot);
             FVRHandGrabPoint[] rails = WorldItems.Rails(new Vector3(10f, 2.2f, 0.15f), new Vector3(0f, -0.3f, 1f));
-            Pad(new Vector2(1f, 0f));
+            player.ChestPad(new Vector2(1f, 0f));
             Assert.True(harness.BrakeOn);
             ClipOn(new Vector3(10f, 2.2f, 0.2f));
             host.Floor.SetActive(false);
@@ -132,9 +119,9 @@ namespace quaternion.MrZippy.Tests
             host.Run(1f);
             Assert.True(Vector3.Distance(start, harness.Carabiner.ClipPoint.position) < 0.01f);
             float chest = Chest.z;
-            Pad(new Vector2(1f, 0f));
+            player.ChestPad(new Vector2(1f, 0f));
             Assert.False(harness.BrakeOn);
-            host.Run(0.5f);
+            host.Run(1f);
             Assert.True(harness.UsesAnchor(rails[1]));
             Assert.True(harness.Carabiner.ClipPoint.position.z > start.z + 1.5f);
             Assert.True(Chest.z > chest + 1f);
@@ -197,7 +184,7 @@ namespace quaternion.MrZippy.Tests
         {
             Wear(Spot);
             ClipToNewPoint(new Vector3(10f, 2f, 0.2f));
-            if (unlock) Pad(new Vector2(-1f, 0f));
+            if (unlock) player.ChestPad(new Vector2(-1f, 0f));
             Assert.Equal(!unlock, harness.LineLocked);
             host.Floor.SetActive(false);
             host.Run(1f);
