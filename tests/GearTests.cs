@@ -130,6 +130,8 @@ namespace quaternion.MrZippy.Tests
             Assert.Equal(card, host.Right.CurrentInteractable);
             Quaternion flat = Quaternion.LookRotation(host.Right.transform.position - host.Head.position, Vector3.up);
             Assert.True(Quaternion.Angle(flat, card.transform.rotation) < 0.5f);
+            host.Run(2f);
+            Assert.True(Quaternion.Angle(flat, card.transform.rotation) < 0.5f);
         }
 
         [Fact]

@@ -193,6 +193,11 @@ namespace quaternion.MrZippy.Tests
             host.Run(0.1f);
             Assert.Equal(HarnessState.Attached, harness.State);
             Assert.True(harness.UsesAnchor(copy.ClimbPoint));
+            host.Left.RetrieveObject(copy);
+            player.Press(host.Left, c => c.Grip = true);
+            float held = copy.transform.position.y;
+            player.Press(host.Left, c => c.Grip = false, 0.4f);
+            Assert.True(copy.transform.position.y < held - 0.3f);
         }
     }
 }

@@ -98,6 +98,9 @@ namespace quaternion.MrZippy.Tests
                 Assert.Equal(1.003f, anchor.transform.TransformPoint(new Vector3(0f, 0f, anchor.TipDistance)).z, 4);
                 Assert.Equal(sounds + 1, SM.ImpactSounds);
                 Assert.Equal((ImpactType)61, SM.LastImpactType);
+                player.Press(host.Right, c => c.Trigger = false);
+                player.Press(host.Right, c => c.Trigger = true, 0.1f);
+                Assert.Null(Chambered(chamber));
                 FVRFireArmRound round = chamber.EjectRound(new Vector3(1f, 1f, 0f), Vector3.zero, Vector3.zero);
                 CapsuleCollider pickup = round.GetComponent<CapsuleCollider>();
                 Assert.True(round.IsSpent);
@@ -201,6 +204,7 @@ namespace quaternion.MrZippy.Tests
             player.ClipOnto(host.Right, harness, anchor.transform.position);
             SupportShellRound copy = round.DuplicateFromSpawnLock(host.Left).GetComponent<SupportShellRound>();
             Assert.Same(anchor, copy.Anchor);
+            Assert.Single(copy.GetComponentsInChildren<SupportShellAnchor>());
             Assert.Null(round.GetComponent<SupportShellRound>().Anchor);
             Assert.True(harness.UsesAnchor(anchor));
         }

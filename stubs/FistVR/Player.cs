@@ -123,7 +123,7 @@ namespace FistVR
 
         public virtual GameObject DuplicateFromSpawnLock(FVRViveHand hand)
         {
-            GameObject copy = Instantiate(gameObject);
+            GameObject copy = Instantiate(ObjectWrapper != null ? ObjectWrapper.Prefab : gameObject);
             copy.transform.SetPositionAndRotation(transform.position, transform.rotation);
             FVRPhysicalObject o = copy.GetComponent<FVRPhysicalObject>();
             if (o != null && o.Rb != null) o.Rb.isKinematic = o.IsKinematicLocked;

@@ -195,7 +195,7 @@ namespace FistVR
         public override void UpdateInteraction(FVRViveHand hand)
         {
             base.UpdateInteraction(hand);
-            if (hand.Input.TriggerDown) Fire(Chamber, MuzzlePos, false);
+            if (hand.Input.TriggerDown && Chamber.IsFull && !Chamber.IsSpent) Fire(Chamber, MuzzlePos, false);
         }
     }
 
@@ -209,7 +209,7 @@ namespace FistVR
         public override void UpdateInteraction(FVRViveHand hand)
         {
             base.UpdateInteraction(hand);
-            if (hand.Input.TriggerDown) Fire(Chamber, MuzzlePos, false);
+            if (hand.Input.TriggerDown && Chamber.IsFull && !Chamber.IsSpent) Fire(Chamber, MuzzlePos, false);
         }
     }
 
