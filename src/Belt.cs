@@ -323,7 +323,7 @@ namespace quaternion.MrZippy
             if(m_hand==null||m_hand.Mode!=FVRViveHand.HandMode.Neutral||!IsInteractable()||
                 beganV2!=UsesGrip(m_hand)||(beganV2&&!m_hand.Input.GripPressed)) {ReleaseHand(); return;}
             if(controller==null) return;
-            controller.gameObject.SetActive(false);
+            controller.gameObject.SetActive(true);
             // Holding the trigger returns the model to its home pose. Otherwise it follows the
             // nearest rope point.
             if(m_hand.Input.TriggerPressed)

@@ -101,13 +101,13 @@ namespace quaternion.MrZippy
         { return round != null && round.RoundClass == AmmoClass && round.GetComponent<SupportShellRound>() != null; }
 
         /// <summary>
-        /// Waits for the managers, the M203 item and both stock round types before patching either
+        /// Waits for the managers, both shell items and both stock round types before patching either
         /// prefab.
         /// </summary>
         internal static IEnumerator ConfigureNativeAudio()
         {
             while (IM.Instance == null || AM.Instance == null || GM.Instance == null) yield return null;
-            while (IM.OD == null || !IM.OD.ContainsKey(M203Id) || !AM.STypeDic.ContainsKey((FireArmRoundType)23) || !AM.STypeDic.ContainsKey((FireArmRoundType)68)) yield return null;
+            while (IM.OD == null || !IM.OD.ContainsKey(M203Id) || !IM.OD.ContainsKey(GPId) || !AM.STypeDic.ContainsKey((FireArmRoundType)23) || !AM.STypeDic.ContainsKey((FireArmRoundType)68)) yield return null;
             // Each shell takes its tail and sounds from a stock round of its own launcher type.
             foreach (var id in new[] { M203Id, GPId })
             {

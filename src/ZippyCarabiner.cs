@@ -48,7 +48,7 @@ namespace quaternion.MrZippy
             // facing direction.
             if (face.sqrMagnitude < .0001f) face = Vector3.ProjectOnPlane(reference * Vector3.up, rope);
             if (face.sqrMagnitude < .0001f) face = Vector3.ProjectOnPlane(Vector3.right, rope);
-            Vector3 local = RopePoint != null ? (ClipPoint.localPosition - RopePoint.localPosition).normalized : Vector3.up;
+            Vector3 local = RopePoint != null && ClipPoint != null ? (ClipPoint.localPosition - RopePoint.localPosition).normalized : Vector3.up;
             // LookRotation puts local up along the rope. FromToRotation first turns the
             // RopePoint-to-ClipPoint direction onto up, so that direction ends up along the rope.
             transform.rotation = Quaternion.LookRotation(face.normalized, rope) * Quaternion.FromToRotation(local, Vector3.up);

@@ -249,18 +249,23 @@ namespace quaternion.MrZippy.Tests
         }
 
         [Fact]
-        public void NativeSetupWaitsForTheStockRoundsAndThePanelFollowsLaterClasses()
+        public void NativeSetupWaitsForBothShellsAndStockRoundsAndThePanelFollowsLaterClasses()
         {
             Start();
             Object.Destroy(host.Plugin.gameObject);
             host.Run(0.02f);
             var gp = AM.STypeDic[(FireArmRoundType)68];
+            FVRObject gpShell = IM.OD[SupportShellRound.GPId];
             AM.STypeDic.Remove((FireArmRoundType)68);
+            IM.OD.Remove(SupportShellRound.GPId);
             AccessTools.Property(typeof(SupportShellRound), "NativeAudioReady").SetValue(null, false);
             BepInEx.Chainloader.LoadPlugin<MrZippyPlugin>();
             host.Run(0.05f);
             Assert.False(SupportShellRound.NativeAudioReady);
             AM.STypeDic[(FireArmRoundType)68] = gp;
+            host.Run(0.02f);
+            Assert.False(SupportShellRound.NativeAudioReady);
+            IM.OD[SupportShellRound.GPId] = gpShell;
             host.Run(0.02f);
             Assert.True(SupportShellRound.NativeAudioReady);
 
