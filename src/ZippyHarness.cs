@@ -1117,7 +1117,7 @@ namespace quaternion.MrZippy
         {
             if (Rope == null || Carabiner == null) return;
             float ropeLength = State == HarnessState.Attached ?
-                Mathf.Max(0f, LockedLength - Vector3.Distance(Carabiner.ClipPoint.position, Carabiner.RopePosition)) :
+                Mathf.Max(0f, LockedLength - Vector3.Distance(Carabiner.ClipPoint != null ? Carabiner.ClipPoint.position : Carabiner.transform.position, Carabiner.RopePosition)) :
                 Vector3.Distance(TetherOrigin, Carabiner.RopePosition);
             float scale = Rope.sharedMaterial != null ? Rope.sharedMaterial.mainTextureScale.x : 12f;
             if (ropeTexture == null) ropeTexture = new MaterialPropertyBlock();
