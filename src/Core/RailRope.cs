@@ -8,6 +8,9 @@ namespace quaternion.MrZippy.Core {
         public float Speed;
     }
 
+    /// <summary>
+    /// Output of TwoSegmentRope.Step. RailPosition and RailSpeed run along the carriage rail.
+    /// </summary>
     public struct RopeNodeStep {
         public V3 PlayerVelocity;
         public V3 Point;
