@@ -1,6 +1,5 @@
 using FistVR;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace quaternion.MrZippy
 {

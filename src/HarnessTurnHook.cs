@@ -2,7 +2,6 @@ using System.Reflection;
 using FistVR;
 using HarmonyLib;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace quaternion.MrZippy
 {

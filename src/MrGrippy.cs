@@ -254,7 +254,7 @@ namespace quaternion.MrZippy
 
             // A crown strike replaces ordinary throw damage with a
             // fixed blunt hit, then clamps to the Sosig.
-            damage.Dam_Blunt = DefaultClampBluntDamage * ((mult) / 2f);
+            damage.Dam_Blunt = DefaultClampBluntDamage * (mult / 2f);
             damage.Dam_TotalKinetic = damage.Dam_Blunt;
             // The clamp damage waits until the prongs are fully deployed.
             pendingClampDamage = damage;

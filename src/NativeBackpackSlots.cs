@@ -1,9 +1,7 @@
 using System.Collections;
 using FistVR;
 using HarmonyLib;
-using Sodalite.Api;
 using UnityEngine;
-using UnityEngine.UI;
 using System.Linq;
 
 namespace quaternion.MrZippy;

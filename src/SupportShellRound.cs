@@ -21,7 +21,7 @@ namespace quaternion.MrZippy
         internal SupportShellAnchor Anchor;
         internal FVRFireArmRound Round { get { return GetComponent<FVRFireArmRound>(); } }
 
-        UnityEngine.CapsuleCollider pickup, solid;
+        CapsuleCollider pickup, solid;
         Vector3 livePickupCenter, liveSolidCenter;
         float livePickupRadius, livePickupHeight, liveSolidRadius, liveSolidHeight;
         Bounds caseBounds;
@@ -30,8 +30,8 @@ namespace quaternion.MrZippy
             // Without a fired renderer nothing is captured and solid stays null, so SyncCaseShape
             // does nothing.
             if (Round.FiredRenderer == null) return;
-            pickup = GetComponent<UnityEngine.CapsuleCollider>();
-            solid = transform.Find("RoundPhysics").GetComponent<UnityEngine.CapsuleCollider>();
+            pickup = GetComponent<CapsuleCollider>();
+            solid = transform.Find("RoundPhysics").GetComponent<CapsuleCollider>();
             livePickupCenter = pickup.center; livePickupHeight = pickup.height; livePickupRadius = pickup.radius;
             liveSolidCenter = solid.center; liveSolidHeight = solid.height; liveSolidRadius = solid.radius;
             caseBounds = Round.FiredRenderer.GetComponent<MeshFilter>().sharedMesh.bounds;
@@ -55,7 +55,7 @@ namespace quaternion.MrZippy
             }
         }
 
-        void FitCase(UnityEngine.CapsuleCollider volume, float padding)
+        void FitCase(CapsuleCollider volume, float padding)
         {
             volume.center = caseBounds.center;
             // Radius is the larger x/y extent capped at the z half-length; extents (0.02, 0.025,
@@ -111,13 +111,13 @@ namespace quaternion.MrZippy
             // Each shell takes its tail and sounds from a stock round of its own launcher type.
             foreach (var id in new[] { M203Id, GPId })
             {
-                var mineLoad = ((AnvilAsset)IM.OD[id]).GetGameObjectAsync();
+                var mineLoad = IM.OD[id].GetGameObjectAsync();
                 while (mineLoad.keepWaiting) yield return null;
                 FVRFireArmRound mine = mineLoad.Result.GetComponent<FVRFireArmRound>();
                 // M203 shells borrow from class 70, GP shells from class 120, within the shell's
                 // own round type.
                 FireArmRoundClass tailSource = id == M203Id ? (FireArmRoundClass)70 : (FireArmRoundClass)120;
-                var nativeLoad = ((AnvilAsset)AM.GetRoundSelfPrefab(mine.RoundType, tailSource)).GetGameObjectAsync();
+                var nativeLoad = AM.GetRoundSelfPrefab(mine.RoundType, tailSource).GetGameObjectAsync();
                 while (nativeLoad.keepWaiting) yield return null;
                 FVRFireArmRound nativeRound = nativeLoad.Result.GetComponent<FVRFireArmRound>();
                 mine.TailClass = nativeRound.TailClass; mine.TailClassSuppressed = nativeRound.TailClassSuppressed;

@@ -42,7 +42,7 @@ namespace quaternion.MrZippy
         {
             // If the top and belt points coincide, the rope axis falls back to the reference's up,
             // so Normalize never sees a zero vector.
-            Vector3 rope = (top - belt); if (rope.sqrMagnitude < .000001f) rope = reference * Vector3.up; rope.Normalize();
+            Vector3 rope = top - belt; if (rope.sqrMagnitude < .000001f) rope = reference * Vector3.up; rope.Normalize();
             Vector3 face = Vector3.ProjectOnPlane(reference * Vector3.forward, rope);
             // Falls back twice when the reference axis lies along the rope, which would leave no
             // facing direction.

@@ -1,5 +1,3 @@
-using FistVR;
-using Sodalite.Api;
 using UnityEngine;
 using UnityEngine.UI;
 

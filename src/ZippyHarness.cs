@@ -261,7 +261,7 @@ namespace quaternion.MrZippy
                 Vector3 local = Quaternion.Inverse(axes) * Vector3.Cross(radius, n), tensor = body.inertiaTensor;
                 // If any rotation axis is frozen, the body gets no angular response at all; only
                 // unfrozen position axes take the linear share.
-                bool exactAngles = (body.constraints & (RigidbodyConstraints.FreezeRotation)) == 0;
+                bool exactAngles = (body.constraints & RigidbodyConstraints.FreezeRotation) == 0;
                 for (int axis = 0; axis < 3; axis++)
                 {
                     angular[axis] = exactAngles && tensor[axis] > 1e-7f ? local[axis] / tensor[axis] : 0f;
@@ -828,7 +828,7 @@ namespace quaternion.MrZippy
 
         internal void TransferGrippyTether(GrippyClimbPoint original, GrippyClimbPoint copy)
         {
-            if (State != HarnessState.Attached || anchor != (FVRInteractiveObject)original ||
+            if (State != HarnessState.Attached || anchor != original ||
                 copy == null || !copy.TetherAvailable) return;
             anchor = copy;
             anchorVolume = copy.Volume;
@@ -843,7 +843,7 @@ namespace quaternion.MrZippy
         /// </summary>
         internal void BeforeMovement(FVRMovementManager manager)
         {
-            if (manager != (FVRMovementManager)movement) return;
+            if (manager != movement) return;
             if (!ValidAttachment()) { Retrieve(); return; }
             RefreshGrippyMode();
             TrackHeldGuns(manager);
@@ -965,7 +965,7 @@ namespace quaternion.MrZippy
         /// </summary>
         internal void AfterMovement(FVRMovementManager manager)
         {
-            if (manager != (FVRMovementManager)movement || !movementPrepared || !ValidAttachment()) return;
+            if (manager != movement || !movementPrepared || !ValidAttachment()) return;
             manager.Body.UpdatePlayerBodyPositions();
             ResolveBeltCollision(manager);
             UpdateRoutes(0f);
@@ -1340,7 +1340,7 @@ namespace quaternion.MrZippy
                     }
                 }
                 Vector3 angular = Quaternion.Inverse(route.Axes) * body.angularVelocity, tensor = body.inertiaTensor;
-                bool exactAngles = (body.constraints & (RigidbodyConstraints.FreezeRotation)) == 0;
+                bool exactAngles = (body.constraints & RigidbodyConstraints.FreezeRotation) == 0;
                 for (int axis = 0; axis < 3; axis++) ropeDegrees.Add(new RopeDegree(angular[axis], exactAngles && tensor[axis] > 1e-7f ? 1f / tensor[axis] : 0f));
                 routeBodies.Add(route);
             }

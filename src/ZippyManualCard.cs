@@ -13,13 +13,13 @@ namespace quaternion.MrZippy
         private void LateUpdate()
         {
             // Checked every frame, so a change in options or the V2 setting takes effect at once.
-            bool show = !ZippyRopeGrip.V2Enabled && FistVR.GM.Options.ControlOptions.CCM == ControlOptions.CoreControlMode.Standard;
+            bool show = !ZippyRopeGrip.V2Enabled && GM.Options.ControlOptions.CCM == ControlOptions.CoreControlMode.Standard;
             if (LegacyLineInstructions != null && LegacyLineInstructions.activeSelf != show) LegacyLineInstructions.SetActive(show);
         }
 
         internal void PrepareLaserPose(FVRViveHand hand)
         {
-            Vector3 away = FistVR.GM.CurrentPlayerBody != null ? hand.Input.Pos - FistVR.GM.CurrentPlayerBody.Head.position : hand.Input.Rot * Vector3.forward;
+            Vector3 away = GM.CurrentPlayerBody != null ? hand.Input.Pos - GM.CurrentPlayerBody.Head.position : hand.Input.Rot * Vector3.forward;
             // Falls back to the hand's forward when the hand is at the head.
             if (away.sqrMagnitude < .001f) away = hand.Input.Rot * Vector3.forward;
             Quaternion flat = Quaternion.LookRotation(away.normalized, Vector3.up);
@@ -31,14 +31,14 @@ namespace quaternion.MrZippy
         /// <summary>
         /// NoCol while sitting in a quickbelt slot. Otherwise NoSelfCol, which the laser cast adds.
         /// </summary>
-        public override void SetQuickBeltSlot(FistVR.FVRQuickBeltSlot slot) { base.SetQuickBeltSlot(slot); gameObject.layer = LayerMask.NameToLayer(slot != null && !IsHeld ? "NoCol" : "NoSelfCol"); }
+        public override void SetQuickBeltSlot(FVRQuickBeltSlot slot) { base.SetQuickBeltSlot(slot); gameObject.layer = LayerMask.NameToLayer(slot != null && !IsHeld ? "NoCol" : "NoSelfCol"); }
 
         public override void Start()
         {
             base.Start();
             // Only a fresh, free spawn is turned. Cards restored from flags keep their saved pose.
             if (!freshSpawn || IsHeld || QuickbeltSlot != null) return;
-            Vector3 away = FistVR.GM.CurrentPlayerBody != null ? FistVR.GM.CurrentPlayerBody.Head.position - transform.position : Vector3.back;
+            Vector3 away = GM.CurrentPlayerBody != null ? GM.CurrentPlayerBody.Head.position - transform.position : Vector3.back;
             away = Vector3.ProjectOnPlane(away, Vector3.up);
             // Forward points from the player outward. It falls back to world forward when the
             // player is straight above or below.

@@ -23,7 +23,7 @@ namespace quaternion.MrZippy.Core
             float acceleration = error < 0f ? Math.Max(0f, force / mass + gravityToward) : force / mass;
             // Desired speed is capped by maximumSpeed and by the speed that reaches the target
             // within this step.
-            float desired = (float)Math.Sign(error) * Math.Min(maximumSpeed, Math.Abs(error) / dt);
+            float desired = Math.Sign(error) * Math.Min(maximumSpeed, Math.Abs(error) / dt);
             float nextSpeed = speed + Clamp(desired - speed, -acceleration * dt, acceleration * dt);
             float nextLength = nextSpeed * dt;
             // Stops motion away from the target and overshoot past it.
