@@ -11,7 +11,7 @@ using UnityEngine;
 
 namespace quaternion.MrZippy
 {
-    [BepInPlugin("quaternion.MrZippy", "Mr.Zippy", "0.9.5")]
+    [BepInPlugin("quaternion.MrZippy", "Mr.Zippy", Version)]
     [BepInProcess("h3vr.exe")]
     [BepInDependency("nrgill28.Sodalite", "1.4.1")]
     [Description("Built with MeatKit")]
@@ -63,7 +63,7 @@ namespace quaternion.MrZippy
             Logger.LogInfo("Loading Mr.Zippy item definitions");
             LoadAssets();
             StartCoroutine(SupportShellRound.ConfigureNativeAudio());
-            Logger.LogInfo("Mr.Zippy 0.9.5 loaded. Harness, Mr.Grippy and GL Support ammunition enabled.");
+            Logger.LogInfo("Mr.Zippy " + Version + " loaded. Harness, Mr.Grippy and GL Support ammunition enabled.");
             // Baseline timestamp, so the first poll does not reload the file just loaded.
             configWriteTime = File.GetLastWriteTimeUtc(Config.ConfigFilePath);
         }

@@ -86,25 +86,24 @@ namespace quaternion.MrZippy
     {
         static IEnumerable<MethodBase> TargetMethods()
         {
-            var methods = typeof(FVRFireArmChamber).GetMethods();
-            return methods.Where(m => m.Name == "SetRound" &&
+            return typeof(FVRFireArmChamber).GetMethods().Where(m => m.Name == "SetRound" &&
                 m.GetParameters()[0].ParameterType == typeof(FVRFireArmRound)).Cast<MethodBase>();
         }
         static void Postfix(FVRFireArmChamber __instance, FVRFireArmRound round) { Apply(__instance, round); }
-        internal static void Apply(FVRFireArmChamber __instance, FVRFireArmRound incoming)
+        internal static void Apply(FVRFireArmChamber chamber, FVRFireArmRound incoming)
         {
-            SupportShellChamber stored = __instance.GetComponent<SupportShellChamber>();
-            FVRFireArmRound current = __instance.GetRound();
+            SupportShellChamber stored = chamber.GetComponent<SupportShellChamber>();
+            FVRFireArmRound current = chamber.GetRound();
             // With no unspent support shell chambered, the anchor is dropped. During an eject it
             // is kept, so the eject postfix can give it to the ejected round.
-            if (!__instance.IsFull || __instance.IsSpent || !SupportShellRound.IsOurs(current))
+            if (!chamber.IsFull || chamber.IsSpent || !SupportShellRound.IsOurs(current))
             {
                 if (stored == null || stored.EjectDepth == 0) ShellSessions.Clear(stored);
                 return;
             }
 
             SupportShellRound incomingRound = incoming == null ? null : incoming.GetComponent<SupportShellRound>();
-            SupportShellChamber session = stored != null ? stored : ShellSessions.Session(__instance);
+            SupportShellChamber session = stored != null ? stored : ShellSessions.Session(chamber);
             SupportShellAnchor anchor = null;
             // A round outside a loaded scene cannot lend its anchor, so a new one is made from the
             // prefab.
@@ -118,7 +117,7 @@ namespace quaternion.MrZippy
             // Destroys a previous anchor only when it is being replaced by a different one.
             if (session.Anchor != anchor) ShellSessions.Clear(session);
             session.Anchor = anchor;
-            anchor.Follow(__instance.ProxyRound, current.GetComponent<SupportShellRound>().EyeLocal, false);
+            anchor.Follow(chamber.ProxyRound, current.GetComponent<SupportShellRound>().EyeLocal, false);
         }
     }
 
@@ -141,8 +140,7 @@ namespace quaternion.MrZippy
     {
         static IEnumerable<MethodBase> TargetMethods()
         {
-            var methods = typeof(FVRFireArmChamber).GetMethods();
-            return methods.Where(m => m.Name == "EjectRound").Cast<MethodBase>();
+            return typeof(FVRFireArmChamber).GetMethods().Where(m => m.Name == "EjectRound").Cast<MethodBase>();
         }
         static void Prefix(FVRFireArmChamber __instance, out SupportShellChamber __state)
         {
@@ -178,10 +176,9 @@ namespace quaternion.MrZippy
         static IEnumerable<MethodBase> TargetMethods()
         {
             Type[] types = { typeof(AttachableFirearm), typeof(FVRFireArm) };
-            var found = types.SelectMany(t => t.GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly))
+            return types.SelectMany(t => t.GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly))
                 .Where(m => m.Name == "Fire" && m.GetParameters().Length > 0 &&
-                   m.GetParameters()[0].ParameterType == typeof(FVRFireArmChamber));
-            return found.Cast<MethodBase>();
+                   m.GetParameters()[0].ParameterType == typeof(FVRFireArmChamber)).Cast<MethodBase>();
         }
         static void Prefix(FVRFireArmChamber chamber, out ShellSessions.Launch __state)
         {
@@ -212,9 +209,8 @@ namespace quaternion.MrZippy
     {
         static IEnumerable<MethodBase> TargetMethods()
         {
-            var methods = typeof(FVRFireArmRound).GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-            var found = methods.Where(m => m.Name == "SplodeMeFrom" || m.Name == "Splode");
-            return found.Cast<MethodBase>();
+            return typeof(FVRFireArmRound).GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)
+                .Where(m => m.Name == "SplodeMeFrom" || m.Name == "Splode").Cast<MethodBase>();
         }
         /// <summary>
         /// A round exploding outside a gun launches the anchor it carries.
