@@ -696,11 +696,10 @@ namespace quaternion.MrZippy
             float fraction = TetherMath.TravelFraction(Core(start - TetherOrigin), Core(displacement), MaximumLength);
             displacement *= fraction;
             float previousDistance = Vector3.Distance(start, TetherOrigin);
-            RaycastHit[] persistentHits = Physics.SphereCastAll(start, 0.012f, displacement.normalized, displacement.magnitude, -1, QueryTriggerInteraction.Collide);
-            // `hits` and `persistentHits` are the same array, so this sort also orders the loop
-            // below from nearest to farthest.
-            RaycastHit[] hits = persistentHits; System.Array.Sort(hits, (a, b) => a.distance.CompareTo(b.distance));
-            foreach (RaycastHit hit in persistentHits)
+            RaycastHit[] hits = Physics.SphereCastAll(start, 0.012f, displacement.normalized, displacement.magnitude, -1, QueryTriggerInteraction.Collide);
+            // Sorted so the loop below runs from nearest to farthest.
+            System.Array.Sort(hits, (a, b) => a.distance.CompareTo(b.distance));
+            foreach (RaycastHit hit in hits)
             {
                 FVRInteractiveObject target = GrabVolumes.Resolve(hit.collider);
                 if (target != null)
@@ -1015,8 +1014,7 @@ namespace quaternion.MrZippy
                 actualPoint = TetherOrigin;
                 manager.ResetNeckPoses();
             }
-            ZippyRopeRoute shellRoute = upperRoute;
-            Vector3 shellEnd = shellRoute.Rests.Count > 0 ? shellRoute.Rests[0].Point : actualPoint;
+            Vector3 shellEnd = upperRoute.Rests.Count > 0 ? upperRoute.Rests[0].Point : actualPoint;
             SupportShellAnchor supportShell = anchor as SupportShellAnchor;
             // A flying support shell that pulls the rope well past the maximum while the body is
             // blocked builds up blocked time. Each frame adds at most 0.05 s, and after 0.15 s the
@@ -1362,7 +1360,7 @@ namespace quaternion.MrZippy
         /// </summary>
         private RopeRow Row(List<RouteVertex> vertices, float limit, Vector3 axis, int railIndex)
         {
-            int variableCount = ropeDegrees.Count; RopeRow row = new RopeRow(variableCount); float routed = 0f;
+            RopeRow row = new RopeRow(ropeDegrees.Count); float routed = 0f;
             for (int v = 0; v < vertices.Count; v++)
             {
                 RouteVertex vertex = vertices[v];
@@ -1416,39 +1414,39 @@ namespace quaternion.MrZippy
             RopeRow[] rows = { Row(vertices, SupportedPayout ? MaximumLength : LockedLength, axis, railIndex) };
             // Caps how fast a length overshoot is pulled back: at most 2 m/s of correction per
             // step.
-            foreach (RopeRow acceleration in rows) if (acceleration.Error > 0f) acceleration.Error = Mathf.Min(acceleration.Error, 2f * dt);
+            foreach (RopeRow row in rows) if (row.Error > 0f) row.Error = Mathf.Min(row.Error, 2f * dt);
 
-            RopeDegree[] original = ropeDegrees.ToArray();
-            // The untouched copy is needed for a second solve. Solve changes `original`, and a
+            RopeDegree[] degrees = ropeDegrees.ToArray();
+            // The untouched copy is needed for a second solve. Solve changes `degrees`, and a
             // rerun must start from the pre-solve velocities.
-            RopeDegree[] complete = slideRail ? (RopeDegree[])original.Clone() : null;
-            RoutedConstraint.Solve(original, rows, dt);
+            RopeDegree[] unsolved = slideRail ? (RopeDegree[])degrees.Clone() : null;
+            RoutedConstraint.Solve(degrees, rows, dt);
             if (slideRail)
             {
                 float length = Vector3.Distance(rail.SlidePoint0.position, rail.SlidePoint1.position);
                 // The slide is clamped so the anchor stays between the rail ends within this step.
                 // When clamping changes it, the system is solved again with the rail speed fixed
                 // (inverse mass 0) so the player absorbs the rest.
-                float speed = Mathf.Clamp(original[railIndex].Velocity, -staticLength / dt, (length - staticLength) / dt);
-                if (Mathf.Abs(speed - original[railIndex].Velocity) > 1e-5f)
+                float speed = Mathf.Clamp(degrees[railIndex].Velocity, -staticLength / dt, (length - staticLength) / dt);
+                if (Mathf.Abs(speed - degrees[railIndex].Velocity) > 1e-5f)
                 {
-                    original = complete; original[railIndex] = new RopeDegree(speed, 0f);
-                    RoutedConstraint.Solve(original, rows, dt);
+                    degrees = unsolved; degrees[railIndex] = new RopeDegree(speed, 0f);
+                    RoutedConstraint.Solve(degrees, rows, dt);
                 }
             }
-            velocity = new Vector3(original[0].Velocity, original[1].Velocity, original[2].Velocity);
+            velocity = new Vector3(degrees[0].Velocity, degrees[1].Velocity, degrees[2].Velocity);
             // Write the solved velocities back to every body the rope rests on; angular values go
             // back from the inertia frame to world space.
             foreach (RouteBody route in routeBodies)
             {
                 Rigidbody b = route.Body; int i = route.Start;
-                b.velocity = new Vector3(original[i].Velocity, original[i+1].Velocity, original[i+2].Velocity);
-                b.angularVelocity = route.Axes * new Vector3(original[i+3].Velocity, original[i+4].Velocity, original[i+5].Velocity);
+                b.velocity = new Vector3(degrees[i].Velocity, degrees[i+1].Velocity, degrees[i+2].Velocity);
+                b.angularVelocity = route.Axes * new Vector3(degrees[i+3].Velocity, degrees[i+4].Velocity, degrees[i+5].Velocity);
                 b.WakeUp();
             }
             if (slideRail)
             {
-                float speed = original[railIndex].Velocity;
+                float speed = degrees[railIndex].Velocity;
                 float rawLength = Vector3.Distance(rail.SlidePoint0.position, rail.SlidePoint1.position);
                 float currentLength = Mathf.Clamp(staticLength + speed * dt, 0f, rawLength);
                 anchorLocalPoint = anchor.transform.InverseTransformPoint(rail.SlidePoint0.position + axis * currentLength);
@@ -1470,14 +1468,13 @@ namespace quaternion.MrZippy
         /// </summary>
         private void RoutedCorrection(out Vector3 guidePoint, out float lengthLimit, out float fraction)
         {
-            ZippyRopeRoute route = upperRoute;
-            Vector3 anchor = AnchorPoint;
-            guidePoint = route.Last(anchor);
+            Vector3 anchorPoint = AnchorPoint;
+            guidePoint = upperRoute.Last(anchorPoint);
             // Rope already fixed along the rest chain counts against the limit, so only the final
             // free segment is checked. The 1 mm floor keeps the limit positive.
-            lengthLimit = Mathf.Max(0.001f, (SupportedPayout ? MaximumLength : LockedLength) - route.FixedLength(anchor));
+            lengthLimit = Mathf.Max(0.001f, (SupportedPayout ? MaximumLength : LockedLength) - upperRoute.FixedLength(anchorPoint));
             ropeDegrees.Clear(); routeBodies.Clear(); AddTranslation(Vector3.zero, TotalSimulatedMass);
-            List<RouteVertex> vertices = Branch(route, new RouteVertex { Point = anchor }, Vertex(TetherOrigin, 0));
+            List<RouteVertex> vertices = Branch(upperRoute, new RouteVertex { Point = anchorPoint }, Vertex(TetherOrigin, 0));
             RopeRow row = Row(vertices, lengthLimit, Vector3.zero, -1);
             float denominator = 0f;
             for (int i = 0; i < ropeDegrees.Count; i++) denominator += row.Gradient[i] * row.Gradient[i] * ropeDegrees[i].InverseMass;
@@ -1520,30 +1517,28 @@ namespace quaternion.MrZippy
             Vector3 p0 = rail.SlidePoint0.position, p1 = rail.SlidePoint1.position;
             Vector3 axis = (p1 - p0).normalized;
             float length = Vector3.Distance(p0, p1);
-            float b = Mathf.Clamp(Vector3.Dot(AnchorPoint - p0, axis), 0f, length);
-            float a = SupportedPayout ? MaximumLength : LockedLength;
-            float mass = (MrZippyPlugin.BodyMass != null ? MrZippyPlugin.BodyMass.Value : 75f) +
-                         2f * (MrZippyPlugin.ArmMass != null ? MrZippyPlugin.ArmMass.Value : 3.5f);
+            float position = Mathf.Clamp(Vector3.Dot(AnchorPoint - p0, axis), 0f, length);
+            float ropeLength = SupportedPayout ? MaximumLength : LockedLength;
             float damping = SupportedPayout ? 0f : (MrZippyPlugin.SwingDamping != null ? MrZippyPlugin.SwingDamping.Value : 0.65f);
-            V3 g = Core(player - p0), q = Core(velocity - anchorVelocity);
+            V3 offset = Core(player - p0), relative = Core(velocity - anchorVelocity);
             int substeps = Mathf.Max(1, Mathf.CeilToInt(dt / 0.02f));
             float subDt = dt / substeps;
             for (int i = 0; i < substeps; i++)
             {
-                RailStep step = RailPhysics.Step(g, q, Core(axis), length, b, slideSpeed, Core(Physics.gravity), a, mass, 0.25f, damping, subDt);
-                q = step.PlayerVelocity; b = step.Position; slideSpeed = step.Speed;
-                g += q * subDt;
+                RailStep step = RailPhysics.Step(offset, relative, Core(axis), length, position, slideSpeed, Core(Physics.gravity), ropeLength, TotalSimulatedMass, 0.25f, damping, subDt);
+                relative = step.PlayerVelocity; position = step.Position; slideSpeed = step.Speed;
+                offset += relative * subDt;
             }
-            anchorLocalPoint = anchor.transform.InverseTransformPoint(p0 + axis * b);
+            anchorLocalPoint = anchor.transform.InverseTransformPoint(p0 + axis * position);
             slideSolved = true;
-            if (b <= 1e-5f || b >= length - 1e-5f)
+            if (position <= 1e-5f || position >= length - 1e-5f)
             {
-                FVRHandGrabPoint next = b >= length - 1e-5f ? rail.ConnectedGrabPoint_End : rail.ConnectedGrabPoint_Base;
+                FVRHandGrabPoint next = position >= length - 1e-5f ? rail.ConnectedGrabPoint_End : rail.ConnectedGrabPoint_Base;
                 if (!TransferRail(next, axis * slideSpeed)) slideSpeed = 0f;
             }
             // Velocity is rebuilt from the net displacement over the frame, plus the anchor's own
             // velocity, because the steps ran relative to the anchor.
-            return Unity((g - Core(player - p0)) / dt) + anchorVelocity;
+            return Unity((offset - Core(player - p0)) / dt) + anchorVelocity;
         }
 
         /// <summary>
