@@ -168,16 +168,16 @@ namespace quaternion.MrZippy.Core
             if (rail.Enabled && (!rail.Axis.Finite || Math.Abs(rail.Axis.Length - 1f) > .001f
                 || rail.Length <= 0f || rail.Mass <= 0f)) return result;
             V3 inputBody = body, inputHand = point;
-            float railPosition = rail.Position, railStart = rail.Position, railSpeedStart = rail.Speed;
+            float railPosition = rail.Position, railStart = rail.Position, railSpeed = rail.Speed;
             // Rail origin, found by backing the carriage anchor off by its rail position.
-            V3 centerAnchorStart = rail.Enabled ? anchor - rail.Axis * railPosition : new V3();
+            V3 railOrigin = rail.Enabled ? anchor - rail.Axis * railPosition : new V3();
             float inverseBody = 1f / bodyMass, inverseHand = 1f / handMass;
             int substeps = Math.Max(1, (int)Math.Ceiling(dt / .008f));
             float substep = dt / substeps;
             for (int i = 0; i < substeps; i++)
             {
                 V3 legAnchor = rail.Enabled
-                    ? centerAnchorStart + anchorVelocity * (i * substep) + rail.Axis * railPosition
+                    ? railOrigin + anchorVelocity * (i * substep) + rail.Axis * railPosition
                     : anchor + anchorVelocity * (i * substep);
                 V3 impulse = SpringImpulse(body + handOffset - point, velocity + handVelocity - pointVelocity,
                     bodyMass, handMass, substep);
@@ -192,19 +192,19 @@ namespace quaternion.MrZippy.Core
                 pointVelocity += gravity * substep;
                 if (damping > 0f)
                 {
-                    V3 drEnd = point - legAnchor;
+                    V3 upperSpan = point - legAnchor;
                     // Damping applies only while upper is within 1 mm of taut. It removes body
                     // velocity across the anchor line, relative to the anchor.
-                    if (drEnd.Length >= upper - .001f)
+                    if (upperSpan.Length >= upper - .001f)
                     {
-                        V3 drBegin = body - legAnchor;
-                        float dist = drBegin.Length;
+                        V3 bodyOffset = body - legAnchor;
+                        float dist = bodyOffset.Length;
                         if (dist > .0001f)
                         {
-                            V3 u = drBegin / dist;
-                            V3 svRel = velocity - anchorVelocity;
-                            V3 procRad = svRel - u * V3.Dot(svRel, u);
-                            velocity -= procRad * (1f - (float)Math.Exp(-damping * substep));
+                            V3 u = bodyOffset / dist;
+                            V3 relative = velocity - anchorVelocity;
+                            V3 across = relative - u * V3.Dot(relative, u);
+                            velocity -= across * (1f - (float)Math.Exp(-damping * substep));
                         }
                     }
                 }
@@ -214,13 +214,13 @@ namespace quaternion.MrZippy.Core
                 if (rail.Enabled)
                 {
                     // Carriage gains gravity along the rail, with no drag.
-                    railSpeedStart += V3.Dot(gravity, rail.Axis) * substep;
-                    railPosition = Clamp(railPosition + railSpeedStart * substep, 0f, rail.Length);
+                    railSpeed += V3.Dot(gravity, rail.Axis) * substep;
+                    railPosition = Clamp(railPosition + railSpeed * substep, 0f, rail.Length);
                 }
                 for (int iteration = 0; iteration < 8; iteration++)
                 {
                     legAnchor = rail.Enabled
-                        ? centerAnchorStart + anchorVelocity * ((i + 1) * substep) + rail.Axis * railPosition
+                        ? railOrigin + anchorVelocity * ((i + 1) * substep) + rail.Axis * railPosition
                         : anchor + anchorVelocity * ((i + 1) * substep);
                     V3 xi = point - legAnchor, epsilon = body - point;
                     float xiLength = xi.Length, epsilonLength = epsilon.Length;
@@ -265,7 +265,7 @@ namespace quaternion.MrZippy.Core
                 // into velocity.
                 velocity = (body - previousBody) / substep;
                 pointVelocity = (point - previousHand) / substep;
-                if (rail.Enabled) railSpeedStart = (railPosition - previousRailPosition) / substep;
+                if (rail.Enabled) railSpeed = (railPosition - previousRailPosition) / substep;
             }
             // Outputs are averages over the full dt from the input positions.
             result.PlayerVelocity = (body - inputBody) / dt;
