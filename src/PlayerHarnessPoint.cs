@@ -1,5 +1,4 @@
 using FistVR;
-using System.Diagnostics;
 using UnityEngine;
 using quaternion.MrZippy.Core;
 
@@ -14,14 +13,12 @@ namespace quaternion.MrZippy
         public const float InteractionRadius = 0.08f;
         public static PlayerHarnessPoint Instance;
         public FVRPlayerBody Body;
-        [DebuggerBrowsable(DebuggerBrowsableState.Never)] private FVRViveHand editingHand;
-        [DebuggerBrowsable(DebuggerBrowsableState.Never)] private ZippyStatusDisplay display;
         private GameObject visual; private Collider volume; private TimedFaceButton lockButton, brakeButton; private FVRViveHand gestureHand; private Transform controllerVisual;
         internal Vector3 CollisionOffset;
         private readonly BeltControls controls = new BeltControls();
-        public FVRViveHand EditingHand { get => editingHand; private set => editingHand = value; }
+        public FVRViveHand EditingHand { get; private set; }
         public bool IsAdjusting => EditingHand != null;
-        public ZippyStatusDisplay Display { get => display; private set => display = value; }
+        public ZippyStatusDisplay Display { get; private set; }
         public bool HasLockOverride => controls.HasLockOverride || lockButton.Active;
         /// <summary>
         /// Returns null when there is no player body. Reuses the instance only if it belongs to the
@@ -155,10 +152,10 @@ namespace quaternion.MrZippy
             // A hand claims the gesture on press-down and keeps it only while the pad stays
             // pressed near the point.
             gestureHand = wanted && armed && (buttonDown || gestureHand == hand) ? hand : null;
-            ZippyHarness rope = ZippyHarness.Carried;
-            if (rope != null)
+            ZippyHarness harness = ZippyHarness.Carried;
+            if (harness != null)
             {
-                if (gesture == BeltGesture.ToggleLock) rope.ToggleLineLock(); else if (gesture == BeltGesture.ToggleSlide) rope.ToggleBrake(); else if (gesture == BeltGesture.Detach) rope.ReleaseAttachment(); else rope.RopeLockOverrideChanged(wasLocked);
+                if (gesture == BeltGesture.ToggleLock) harness.ToggleLineLock(); else if (gesture == BeltGesture.ToggleSlide) harness.ToggleBrake(); else if (gesture == BeltGesture.Detach) harness.ReleaseAttachment(); else harness.RopeLockOverrideChanged(wasLocked);
             }
             // Input is swallowed while holding, or while pressing near the point, so the game does
             // not act on it as well.
@@ -167,24 +164,24 @@ namespace quaternion.MrZippy
         }
         private void StreamlinedInput(FVRViveHand hand)
         {
-            ZippyHarness rope = ZippyHarness.Carried;
-            if (rope == null) return;
-            bool wasLocked = rope.EffectiveLineLocked;
+            ZippyHarness harness = ZippyHarness.Carried;
+            if (harness == null) return;
+            bool wasLocked = harness.EffectiveLineLocked;
             float now = Time.unscaledTime;
-            FacePress verticalPress = lockButton.Update(hand.Input.BYButtonDown, hand.Input.BYButtonPressed, now);
-            FacePress horizontalPress = brakeButton.Update(hand.Input.AXButtonDown, hand.Input.AXButtonPressed, now);
+            FacePress lockPress = lockButton.Update(hand.Input.BYButtonDown, hand.Input.BYButtonPressed, now);
+            FacePress brakePress = brakeButton.Update(hand.Input.AXButtonDown, hand.Input.AXButtonPressed, now);
             // A tap changes the saved lock. A hold only counts through lockButton.Active in
             // HasLockOverride.
-            if (verticalPress == FacePress.Tap) rope.ChangeSavedLock(false);
-            rope.RopeLockOverrideChanged(wasLocked);
+            if (lockPress == FacePress.Tap) harness.ChangeSavedLock(false);
+            harness.RopeLockOverrideChanged(wasLocked);
             // Holding A/X detaches; tapping it toggles the brake.
-            if (horizontalPress == FacePress.Hold) rope.ReleaseAttachment(); else if (horizontalPress == FacePress.Tap) rope.ToggleBrake();
+            if (brakePress == FacePress.Hold) harness.ReleaseAttachment(); else if (brakePress == FacePress.Tap) harness.ToggleBrake();
         }
         /// <summary>
-        /// The lock state is read before clearing so the rope is told if dropping an override
+        /// The lock state is read before clearing so the harness is told if dropping an override
         /// unlocks it.
         /// </summary>
-        private void ClearControls() { ZippyHarness rope = ZippyHarness.Carried; bool wasLocked = rope != null && rope.EffectiveLineLocked; controls.Clear(); gestureHand = null; lockButton.Clear(); brakeButton.Clear(); if (rope != null) rope.RopeLockOverrideChanged(wasLocked); }
+        private void ClearControls() { ZippyHarness harness = ZippyHarness.Carried; bool wasLocked = harness != null && harness.EffectiveLineLocked; controls.Clear(); gestureHand = null; lockButton.Clear(); brakeButton.Clear(); if (harness != null) harness.RopeLockOverrideChanged(wasLocked); }
 
         /// <summary>
         /// Clears only edge flags for grip and trigger, so later checks of their pressed state
