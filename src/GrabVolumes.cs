@@ -44,8 +44,8 @@ namespace quaternion.MrZippy
         {
             if (collider == null || !collider.enabled || !collider.gameObject.activeInHierarchy) return null;
             FVRInteractiveObject candidate = collider.GetComponent<FVRInteractiveObject>();
-            MrGrippy robot = candidate as MrGrippy;
-            if (robot != null) candidate = robot.ClimbPoint;
+            MrGrippy grippy = candidate as MrGrippy;
+            if (grippy != null) candidate = grippy.ClimbPoint;
             if (candidate == null && collider.attachedRigidbody != null
                 && collider.attachedRigidbody.CompareTag("RawGrab"))
                 candidate = collider.attachedRigidbody.GetComponent<FVRInteractiveObject>();

@@ -43,7 +43,7 @@ namespace quaternion.MrZippy
             {
                 meleeMultiplier = hit.MeleeDamMult_Blunt;
                 float distance = 1.5f;
-                Collider contact_collider = null;
+                Collider nearest = null;
                 // Keeps the wearable collider nearest along the ray.
                 foreach (Collider collider in hit.Cols)
                 {
@@ -51,10 +51,10 @@ namespace quaternion.MrZippy
                     if (collider != null && collider.Raycast(ray, out rayHit, distance))
                     {
                         distance = rayHit.distance;
-                        contact_collider = collider;
+                        nearest = collider;
                     }
                 }
-                wearableProtection = Classify(contact_collider);
+                wearableProtection = Classify(nearest);
                 if (wearableProtection > colliderProtection) colliderProtection = wearableProtection;
             }
             if (colliderProtection == Protection.None || meleeMultiplier <= 0f) return;

@@ -84,12 +84,12 @@ namespace quaternion.MrZippy
             if (hand.IsInStreamlinedMode) return;
 
             // Alternate binding: touchpad or thumbstick press downward.
-            bool centre = !hand.Input.TouchpadDown && hand.Input.Secondary2AxisInputDown;
-            Vector2 a = centre ? hand.Input.Secondary2AxisInputAxes :
+            bool secondary = !hand.Input.TouchpadDown && hand.Input.Secondary2AxisInputDown;
+            Vector2 a = secondary ? hand.Input.Secondary2AxisInputAxes :
                                  hand.Input.TouchpadAxes;
             // Downward means y below -0.5 and larger than |x|, which is within 45° of straight
             // down. (0.3, -0.6) detaches; (0.7, -0.6) does not.
-            if ((hand.Input.TouchpadDown || centre) && a.y < -0.5f && -a.y > Mathf.Abs(a.x) &&
+            if ((hand.Input.TouchpadDown || secondary) && a.y < -0.5f && -a.y > Mathf.Abs(a.x) &&
                 Owner != null)
             {
                 // Clear both press flags so the same press triggers nothing else.

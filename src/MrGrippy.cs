@@ -79,8 +79,6 @@ namespace quaternion.MrZippy
 
         public override void EndInteraction(FVRViveHand hand)
         {
-            // Keep the clamp's own motion through the base release, which would otherwise apply
-            // the hand's throw.
             if (IsClampedToSosig)
             {
                 // Releasing while clamped to a Sosig keeps the clamp's motion; do not feed
@@ -393,7 +391,6 @@ namespace quaternion.MrZippy
 
         void TryHeadPlacement()
         {
-            // Short ray through the head contact, from 3.5 cm behind it to 2 cm ahead.
             Vector3 up = transform.up;
             // Starts 3.5 cm behind the head contact; 5.5 cm long ends 2 cm ahead.
             RaycastHit[] hits = Physics.RaycastAll(HeadContact.position - up * 0.035f, up,
@@ -468,11 +465,11 @@ namespace quaternion.MrZippy
         public override GameObject DuplicateFromSpawnLock(FVRViveHand hand)
         {
             GameObject clone = base.DuplicateFromSpawnLock(hand);
-            MrGrippy c = clone == null ? null : clone.GetComponent<MrGrippy>();
+            MrGrippy copy = clone == null ? null : clone.GetComponent<MrGrippy>();
             // Only hand-driven duplicates move a tether.
-            if (hand != null && c != null)
+            if (hand != null && copy != null)
                 foreach (ZippyHarness kit in ZippyHarness.Instances)
-                    if (kit != null) kit.TransferGrippyTether(ClimbPoint, c.ClimbPoint);
+                    if (kit != null) kit.TransferGrippyTether(ClimbPoint, copy.ClimbPoint);
             return clone;
         }
 

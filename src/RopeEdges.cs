@@ -31,7 +31,7 @@ namespace quaternion.MrZippy
                 ordered.Sort(delegate(RopeEdge x, RopeEdge y) {
                     return DistanceToEdge(x, near).CompareTo(
                         DistanceToEdge(y, near)); });
-                List<RopeEdge> done = new List<RopeEdge>();
+                List<RopeEdge> result = new List<RopeEdge>();
                 // The inverse transpose keeps normals perpendicular under non-uniform scale.
                 Matrix4x4 normalMatrix = c.transform.localToWorldMatrix.inverse.transpose;
                 for (int i = 0; i < Mathf.Min(48, ordered.Count); i++) {
@@ -41,20 +41,20 @@ namespace quaternion.MrZippy
                     // then converts that to local space.
                     Vector3 world = normal * (ZippyRopeRoute.Skin + 0.00675f);
                     Vector3 local = c.transform.InverseTransformVector(world);
-                    done.Add(new RopeEdge { Collider = c,
+                    result.Add(new RopeEdge { Collider = c,
                         A = source.A + local, B = source.B + local });
                 }
-                if (done.Count > 0) return done;
+                if (result.Count > 0) return result;
             }
             return new List<RopeEdge>();
         }
         private static float DistanceToEdge(RopeEdge edge, Vector3 p)
         {
-            Vector3 area = edge.B - edge.A;
-            float t = area.sqrMagnitude <= 0.000001f ? 0f : Mathf.Clamp01(
-                Vector3.Dot(p - edge.A, area) / area.sqrMagnitude);
+            Vector3 span = edge.B - edge.A;
+            float t = span.sqrMagnitude <= 0.000001f ? 0f : Mathf.Clamp01(
+                Vector3.Dot(p - edge.A, span) / span.sqrMagnitude);
             // Squared distance is enough for ordering.
-            return (p - edge.A - area * t).sqrMagnitude;
+            return (p - edge.A - span * t).sqrMagnitude;
         }
         private static List<RopeEdge> Box(Collider c, Vector3 center,
             Vector3 half, bool world)
@@ -71,7 +71,7 @@ namespace quaternion.MrZippy
                     (ZippyRopeRoute.Skin + 0.0054f) /
                     Mathf.Max(0.00001f, Mathf.Abs(scale.z)));
             half += margin;
-            var done = new List<RopeEdge>();
+            var result = new List<RopeEdge>();
             // 3 axes × 4 corner signs give the box's 12 edges.
             for (int axis = 0; axis < 3; axis++) for (int a = -1; a <= 1; a += 2)
                 for (int b = -1; b <= 1; b += 2) {
@@ -85,11 +85,11 @@ namespace quaternion.MrZippy
                     far[first] += a * half[first];
                     local[second] += b * half[second];
                     far[second] += b * half[second];
-                    done.Add(new RopeEdge { Collider = c,
+                    result.Add(new RopeEdge { Collider = c,
                         A = world ? t.InverseTransformPoint(local) : local,
                         B = world ? t.InverseTransformPoint(far) : far });
                 }
-            return done;
+            return result;
         }
         private sealed class MeshEdge
         {
@@ -138,7 +138,7 @@ namespace quaternion.MrZippy
                     }
                 }
             }
-            var done = new List<RopeEdge>();
+            var result = new List<RopeEdge>();
             foreach (var item in edges) {
                 MeshEdge edge = item.Value;
                 // Open borders and creases are routable.
@@ -147,10 +147,10 @@ namespace quaternion.MrZippy
                 Vector3 normal = (edge.Normal + edge.Other).normalized;
                 // Opposite face normals sum to zero, so the first face's normal is used.
                 if (normal.sqrMagnitude < 0.5f) normal = edge.Normal;
-                done.Add(new RopeEdge { A = points[edge.A],
+                result.Add(new RopeEdge { A = points[edge.A],
                     B = points[edge.B], NormalA = normal });
             }
-            return done;
+            return result;
         }
     }
 }

@@ -108,9 +108,9 @@ namespace quaternion.MrZippy
             surfaceRotation = Quaternion.Inverse(target.transform.rotation) * transform.rotation;
             Volume.center = new Vector3(0, 0, EyeZ * 0.5f);
             Volume.size = new Vector3(0.050f, 0.050f, EyeZ + 0.030f);
-            PMat planar = target.GetComponent<PMat>();
+            PMat pmat = target.GetComponent<PMat>();
             // Falls back to sound type 0 when the surface has no material.
-            MatSoundType sound = planar != null && planar.MatDef != null ? planar.MatDef.SoundType : (MatSoundType)0;
+            MatSoundType sound = pmat != null && pmat.MatDef != null ? pmat.MatDef.SoundType : (MatSoundType)0;
             SM.PlayImpactSound((ImpactType)61, sound, (AudioImpactIntensity)2, contact, (FVRPooledAudioType)41, 25f);
             return true;
         }

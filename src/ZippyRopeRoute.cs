@@ -386,7 +386,7 @@ namespace quaternion.MrZippy
         private List<RopeEdge> ProbeEdges(Collider c, Vector3 impact,
             Vector3 normal, Vector3 a, Vector3 b)
         {
-            var done = new List<RopeEdge>();
+            var result = new List<RopeEdge>();
             Vector3 toward = Vector3.ProjectOnPlane(b - a, normal).normalized;
             // When the rope runs along the normal, its projection is near zero, so any tangent is
             // used.
@@ -417,11 +417,11 @@ namespace quaternion.MrZippy
                 // + 0.0036 along its normal. The 0.25 floor caps the stretch at 4×.
                 offset *= (Skin + 0.0036f) /
                     Mathf.Max(0.25f, Vector3.Dot(offset, normal));
-                done.Add(new RopeEdge { Collider = c,
+                result.Add(new RopeEdge { Collider = c,
                     A = c.transform.InverseTransformPoint(boundary - outward * negative + offset),
                     B = c.transform.InverseTransformPoint(boundary + outward * positive + offset) });
             }
-            return done;
+            return result;
         }
         private static float Cost(Vector3 p, Vector3 a, Vector3 b, Vector3 impact)
         { return Vector3.Distance(a, p) + Vector3.Distance(p, b) +
