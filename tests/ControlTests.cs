@@ -1,4 +1,4 @@
-// Jobs J11 to J13: the chest point's buttons, moving the chest point and hauling on the rope, done with the hands.
+// The chest point's buttons, moving the chest point and hauling on the rope, done with the hands.
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;

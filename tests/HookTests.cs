@@ -6,7 +6,7 @@ using Xunit;
 
 namespace quaternion.MrZippy.Tests
 {
-    /// <summary>The climbing hook (J20 to J23): one test per job as a player does it, then the rules they rest on.</summary>
+    /// <summary>The climbing hook: one test per job as a player does it, then the rules they rest on.</summary>
     public class HookTests
     {
         private readonly Host host = World.Start();

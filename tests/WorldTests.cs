@@ -1,4 +1,4 @@
-// The rope in the world (J14 to J19), played as a player would: the harness worn, the clip put on by hand, the
+// The rope in the world, played as a player would: the harness worn, the clip put on by hand, the
 // player walking, hanging, swinging a gun or the arms, and the game turning the rig.
 using System.Collections.Generic;
 using Example;
