@@ -92,18 +92,18 @@ public sealed class NativeBackpackSlots : MonoBehaviour
 
     public static FVRQuickBeltSlot Create(FVRQuickBeltSlot sample, Transform mount, float diameter, FVRPhysicalObject.FVRPhysicalObjectSize size, Vector3 outward)
     {
-        GameObject gameObject = Instantiate(sample.gameObject);
-        gameObject.name = size == FVRPhysicalObject.FVRPhysicalObjectSize.Massive ? "Huge_NativeBackpackSlot" : "Large_NativeBackpackSlot";
-        gameObject.transform.SetParent(mount, false);
-        gameObject.transform.localRotation = size == FVRPhysicalObject.FVRPhysicalObjectSize.Massive ? Quaternion.Euler(90, 0, 0) : Quaternion.identity;
+        GameObject copy = Instantiate(sample.gameObject);
+        copy.name = size == FVRPhysicalObject.FVRPhysicalObjectSize.Massive ? "Huge_NativeBackpackSlot" : "Large_NativeBackpackSlot";
+        copy.transform.SetParent(mount, false);
+        copy.transform.localRotation = size == FVRPhysicalObject.FVRPhysicalObjectSize.Massive ? Quaternion.Euler(90, 0, 0) : Quaternion.identity;
         // Set in world space after parenting: 5.5 cm out from the mount.
-        gameObject.transform.position = mount.position + outward * 0.055f;
+        copy.transform.position = mount.position + outward * 0.055f;
         Mesh mesh = sample.HoverGeo.GetComponent<MeshFilter>().sharedMesh;
         // Hover mesh width in the sample's own space. With a width of 0.5, a 0.25 m target gives a
         // scale of 0.5.
         float authoredDiameter = sample.transform.InverseTransformVector(sample.HoverGeo.transform.TransformVector(Vector3.right * mesh.bounds.size.x)).magnitude;
-        gameObject.transform.localScale = Vector3.one * (diameter / authoredDiameter);
-        FVRQuickBeltSlot slot = gameObject.GetComponent<FVRQuickBeltSlot>();
+        copy.transform.localScale = Vector3.one * (diameter / authoredDiameter);
+        FVRQuickBeltSlot slot = copy.GetComponent<FVRQuickBeltSlot>();
         slot.SizeLimit = size;
         // A clone keeps the sample's occupancy and hover state, so these are cleared.
         slot.IsPlayer = false;

@@ -355,8 +355,7 @@ namespace quaternion.MrZippy
         internal Vector3 NormalA;
         internal Vector3 World(float t)
         {
-            var transform=Collider.transform;
-            return transform.TransformPoint(Vector3.Lerp(A,B,t));
+            return Collider.transform.TransformPoint(Vector3.Lerp(A,B,t));
         }
     }
 
